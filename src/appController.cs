@@ -6,13 +6,14 @@ using System.Linq.Expressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Wlniao;
+using Convert = System.Convert;
 using Wlniao.Log;
 using Wlniao.Data;
 using Wlniao.Text;
 using Wlniao.i;
 using Wlniao.XCore;
 
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {

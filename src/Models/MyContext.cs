@@ -1,12 +1,13 @@
 using System;
 using Microsoft.EntityFrameworkCore;
+using Wlniao;
 
 namespace Models
 {
     public class MyContext : DbContext
     {
         public static string NewId() { return Guid.NewGuid().ToString(); }
-        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) => optionsBuilder.UseMySql(DbConnectInfo.WLN_CONNSTR_MYSQL);
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) => optionsBuilder.UseMySql(DbConnectInfo.WLN_CONNSTR_MYSQL, new MariaDbServerVersion(new Version(10, 11, 0)));
         /// <summary>
         /// 学期
         /// </summary>

@@ -1,4 +1,5 @@
 using Wlniao;
+using Wlniao.XCore;
 using System;
 using System.IO;
 using Microsoft.AspNetCore.Hosting;
@@ -52,7 +53,7 @@ public class Startup
     public void ConfigureServices(IServiceCollection services)
     {
         services.AddEntityFrameworkMySql().AddDbContext<Models.MyContext>((Action<DbContextOptionsBuilder>)null, ServiceLifetime.Scoped, ServiceLifetime.Scoped);
-        _ = services.AddMvc();
+        _ = services.AddMvc(o => o.EnableEndpointRouting = false);
     }
     public void Configure(IApplicationBuilder app)
     {

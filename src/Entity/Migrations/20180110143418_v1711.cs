@@ -1,7 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using app.Models;
+using Models;
 
 namespace app.Migrations
 {
@@ -16,322 +16,328 @@ namespace app.Migrations
                 name: "Classes",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    ClassName = table.Column<string>(maxLength: 50),
-                    COrgId = table.Column<string>(maxLength: 50),
-                    COrgName = table.Column<string>(maxLength: 50),
-                    Description = table.Column<string>(maxLength: 1000, nullable: true),
-                    Grade = table.Column<int>(),
-                    Order = table.Column<int>(),
-                    SchoolId = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    grade = table.Column<string>(maxLength: 50, nullable: false),
+                    name = table.Column<string>(maxLength: 50, nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    remarks = table.Column<string>(maxLength: 1000, nullable: true),
+                    sort = table.Column<int>(nullable: false),
+                    state = table.Column<int>(nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Classes", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Discount",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    BookId = table.Column<long>(),
-                    CourseId = table.Column<string>(maxLength: 50, nullable: true),
-                    CourseName = table.Column<string>(maxLength: 50, nullable: true),
-                    CourseOrgId = table.Column<string>(maxLength: 50, nullable: true),
-                    CourseOrgName = table.Column<int>(),
-                    Discount = table.Column<string>(maxLength: 50),
-                    DiscountReason = table.Column<double>(),
-                    EndDate = table.Column<string>(maxLength: 500, nullable: true),
-                    Money = table.Column<int>(),
-                    OrgId = table.Column<string>(maxLength: 50),
-                    OrgName = table.Column<string>(maxLength: 50, nullable: true),
-                    StartDate = table.Column<string>(maxLength: 50, nullable: true),
-                    StudentId = table.Column<int>(),
-                    StudentName = table.Column<long>(),
-                    SubjectId = table.Column<string>(maxLength: 50, nullable: true),
-                    SubjectName = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    create = table.Column<long>(nullable: false),
+                    createsid = table.Column<string>(maxLength: 50, nullable: true),
+                    feescale = table.Column<string>(maxLength: 50, nullable: true),
+                    feescalename = table.Column<string>(maxLength: 50, nullable: true),
+                    mode = table.Column<int>(nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    quotiety = table.Column<double>(nullable: false),
+                    reasons = table.Column<string>(maxLength: 500, nullable: true),
+                    state = table.Column<int>(nullable: false),
+                    student = table.Column<string>(maxLength: 50, nullable: false),
+                    studentid = table.Column<string>(maxLength: 50, nullable: true),
+                    studentname = table.Column<string>(maxLength: 50, nullable: true),
+                    times = table.Column<int>(nullable: false),
+                    verify = table.Column<long>(nullable: false),
+                    verifysid = table.Column<string>(maxLength: 50, nullable: true),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Discount", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Entrance",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    AppendDate = table.Column<string>(maxLength: 50, nullable: true),
-                    CArea = table.Column<long>(),
-                    CHandler = table.Column<string>(maxLength: 50, nullable: true),
-                    CHandlerId = table.Column<int>(),
-                    CHandlerTel = table.Column<string>(maxLength: 50),
-                    CRegion = table.Column<string>(maxLength: 50, nullable: true),
-                    COrgId = table.Column<string>(maxLength: 50),
-                    COrgName = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    classes = table.Column<string>(maxLength: 50, nullable: true),
+                    create = table.Column<long>(nullable: false),
+                    entertime = table.Column<string>(maxLength: 50, nullable: true),
+                    islock = table.Column<int>(nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    student = table.Column<string>(maxLength: 50, nullable: true),
+                    term = table.Column<string>(maxLength: 50, nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Entrance", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "FeeOrder",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    AppendDate = table.Column<string>(maxLength: 50),
-                    Card = table.Column<string>(maxLength: 200, nullable: true),
-                    CArea = table.Column<long>(),
-                    Cash = table.Column<double>(),
-                    Change = table.Column<double>(),
-                    ChannelId = table.Column<int>(),
-                    ChannelName = table.Column<string>(maxLength: 50),
-                    Debt = table.Column<double>(),
-                    DebtReason = table.Column<string>(maxLength: 50, nullable: true),
-                    ExtraMoneyExplain = table.Column<string>(maxLength: 500, nullable: true),
-                    FeeStatus = table.Column<int>(),
-                    Location = table.Column<string>(maxLength: 500, nullable: true),
-                    OperatorId = table.Column<string>(maxLength: 50),
-                    OperatorName = table.Column<string>(maxLength: 50),
-                    OrderDate = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    classes = table.Column<string>(maxLength: 50, nullable: false),
+                    content = table.Column<string>(maxLength: 200, nullable: true),
+                    create = table.Column<long>(nullable: false),
+                    discount = table.Column<double>(nullable: false),
+                    fullprice = table.Column<double>(nullable: false),
+                    ispay = table.Column<int>(nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    paid = table.Column<double>(nullable: false),
+                    payid = table.Column<string>(maxLength: 50, nullable: true),
+                    pushreturn = table.Column<string>(maxLength: 500, nullable: true),
+                    pushstate = table.Column<int>(nullable: false),
+                    remarks = table.Column<string>(maxLength: 500, nullable: true),
+                    student = table.Column<string>(maxLength: 50, nullable: false),
+                    term = table.Column<string>(maxLength: 50, nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_FeeOrder", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "FeeOrderDetail",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    ActuallyMoney = table.Column<double>(),
-                    OrderId = table.Column<string>(maxLength: 50, nullable: true),
-                    Channel = table.Column<string>(maxLength: 50),
-                    CourseName = table.Column<double>(),
-                    CourseId = table.Column<double>(),
-                    ClassName = table.Column<string>(maxLength: 50, nullable: true),
-                    ClassId = table.Column<string>(maxLength: 50, nullable: true),
-                    DeltaReportHas = table.Column<string>(maxLength: 50),
-                    Description = table.Column<string>(maxLength: 50),
-                    IfuseMath = table.Column<string>(maxLength: 50),
-                    IfuseEng = table.Column<string>(maxLength: 50),
-                    IfuseChn = table.Column<double>(),
-                    IfWatsonScore = table.Column<string>(maxLength: 100, nullable: true),
-                    Price = table.Column<string>(maxLength: 50),
-                    TeacherId = table.Column<string>(maxLength: 50),
-                    TeacherName = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    amount = table.Column<double>(nullable: false),
+                    begintime = table.Column<string>(maxLength: 50, nullable: true),
+                    classes = table.Column<string>(maxLength: 50, nullable: false),
+                    count = table.Column<double>(nullable: false),
+                    discount = table.Column<double>(nullable: false),
+                    discountid = table.Column<string>(maxLength: 50, nullable: true),
+                    endtime = table.Column<string>(maxLength: 50, nullable: true),
+                    feeorder = table.Column<string>(maxLength: 50, nullable: false),
+                    feescale = table.Column<string>(maxLength: 50, nullable: false),
+                    feescalename = table.Column<string>(maxLength: 50, nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    price = table.Column<double>(nullable: false),
+                    remark = table.Column<string>(maxLength: 100, nullable: true),
+                    student = table.Column<string>(maxLength: 50, nullable: false),
+                    term = table.Column<string>(maxLength: 50, nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_FeeOrderDetail", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "FeeScale",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    CourseName = table.Column<string>(maxLength: 50, nullable: true),
-                    CourseId = table.Column<string>(maxLength: 50),
-                    CourseOrgId = table.Column<string>(maxLength: 50),
-                    Money = table.Column<double>(),
-                    Remark = table.Column<string>(maxLength: 500, nullable: true),
-                    OrgId = table.Column<int>(),
-                    SubjectName = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    feenumber = table.Column<string>(maxLength: 50, nullable: true),
+                    name = table.Column<string>(maxLength: 50, nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    price = table.Column<double>(nullable: false),
+                    remarks = table.Column<string>(maxLength: 500, nullable: true),
+                    state = table.Column<int>(nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_FeeScale", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Grade",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    Description = table.Column<string>(maxLength: 50, nullable: true),
-                    COrgId = table.Column<long>(),
-                    COrgName = table.Column<string>(maxLength: 50, nullable: true),
-                    GradeName = table.Column<string>(maxLength: 50, nullable: true),
-                    OrgId = table.Column<string>(maxLength: 50),
-                    Lock = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    classes = table.Column<string>(maxLength: 50, nullable: true),
+                    create = table.Column<long>(nullable: false),
+                    grade = table.Column<string>(maxLength: 50, nullable: true),
+                    organ = table.Column<string>(maxLength: 50, nullable: true),
+                    term = table.Column<string>(maxLength: 50, nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Grade", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Parent",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    Tel = table.Column<long>(),
-                    Description = table.Column<string>(maxLength: 50),
-                    Email = table.Column<string>(maxLength: 50),
-                    Gender = table.Column<string>(maxLength: 50),
-                    Relation = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    bindtime = table.Column<long>(nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    sid = table.Column<string>(maxLength: 50, nullable: false),
+                    student = table.Column<string>(maxLength: 50, nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Parent", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Pay",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    Appendix = table.Column<double>(),
-                    AppendDate = table.Column<long>(),
-                    CArea = table.Column<string>(maxLength: 50, nullable: true),
-                    CArea2 = table.Column<string>(maxLength: 50, nullable: true),
-                    ClassId = table.Column<string>(maxLength: 50),
-                    ReportHas = table.Column<double>(),
-                    ClassName = table.Column<string>(maxLength: 50, nullable: true),
-                    COrg = table.Column<string>(maxLength: 50, nullable: true),
-                    FeeOrderId = table.Column<string>(maxLength: 50, nullable: true),
-                    OrderDate = table.Column<long>(),
-                    Status = table.Column<int>(),
-                    Remark = table.Column<string>(maxLength: 500, nullable: true),
-                    SStaffName = table.Column<string>(maxLength: 50),
-                    SStaffId = table.Column<long>(),
-                    StoreName = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    amount = table.Column<double>(nullable: false),
+                    create = table.Column<long>(nullable: false),
+                    from = table.Column<string>(maxLength: 50, nullable: true),
+                    fromid = table.Column<string>(maxLength: 50, nullable: true),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    payamount = table.Column<double>(nullable: false),
+                    payee = table.Column<string>(maxLength: 50, nullable: true),
+                    payid = table.Column<string>(maxLength: 50, nullable: true),
+                    payorder = table.Column<string>(maxLength: 50, nullable: true),
+                    paytime = table.Column<long>(nullable: false),
+                    payway = table.Column<int>(nullable: false),
+                    remarks = table.Column<string>(maxLength: 500, nullable: true),
+                    student = table.Column<string>(maxLength: 50, nullable: false),
+                    ticket = table.Column<long>(nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Pay", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Refund",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    Adjust = table.Column<double>(),
-                    AppendDate = table.Column<double>(),
-                    CArea = table.Column<long>(),
-                    CArea2 = table.Column<string>(maxLength: 50, nullable: true),
-                    CArea3 = table.Column<string>(maxLength: 50, nullable: true),
-                    OrderId = table.Column<string>(maxLength: 50, nullable: true),
-                    OrgId = table.Column<string>(maxLength: 50),
-                    Receipt = table.Column<string>(maxLength: 500, nullable: true),
-                    Reason = table.Column<int>(),
-                    RefundNumber = table.Column<string>(maxLength: 50),
-                    RefundTime = table.Column<long>(),
-                    Status = table.Column<string>(maxLength: 50, nullable: true),
-                    Status2 = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    amount = table.Column<double>(nullable: false),
+                    count = table.Column<double>(nullable: false),
+                    create = table.Column<long>(nullable: false),
+                    createsid = table.Column<string>(maxLength: 50, nullable: true),
+                    feescale = table.Column<string>(maxLength: 50, nullable: true),
+                    feescalename = table.Column<string>(maxLength: 50, nullable: true),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    reasons = table.Column<string>(maxLength: 500, nullable: true),
+                    state = table.Column<int>(nullable: false),
+                    student = table.Column<string>(maxLength: 50, nullable: false),
+                    verify = table.Column<long>(nullable: false),
+                    verifysid = table.Column<string>(maxLength: 50, nullable: true),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Refund", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "RetainerFee",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    Cash = table.Column<double>(),
-                    Change = table.Column<double>(),
-                    CID = table.Column<long>(),
-                    Channel = table.Column<int>(),
-                    ChannelName = table.Column<string>(maxLength: 50),
-                    COrg = table.Column<string>(maxLength: 50, nullable: true),
-                    ParentId = table.Column<long>(),
-                    ParentName = table.Column<string>(maxLength: 50, nullable: true),
-                    SID = table.Column<string>(maxLength: 500, nullable: true),
-                    SName = table.Column<string>(maxLength: 50),
-                    StoreId = table.Column<int>(),
-                    StoreName = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    amount = table.Column<double>(nullable: false),
+                    balance = table.Column<double>(nullable: false),
+                    contract = table.Column<string>(maxLength: 50, nullable: true),
+                    create = table.Column<long>(nullable: false),
+                    createsid = table.Column<string>(maxLength: 50, nullable: true),
+                    feeorder = table.Column<string>(maxLength: 50, nullable: true),
+                    ispay = table.Column<int>(nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    payid = table.Column<string>(maxLength: 50, nullable: true),
+                    paytime = table.Column<long>(nullable: false),
+                    purpose = table.Column<string>(maxLength: 50, nullable: true),
+                    remarks = table.Column<string>(maxLength: 500, nullable: true),
+                    sid = table.Column<string>(maxLength: 50, nullable: true),
+                    state = table.Column<int>(nullable: false),
+                    student = table.Column<string>(maxLength: 50, nullable: false),
+                    type = table.Column<int>(nullable: false),
+                    update = table.Column<long>(nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_RetainerFee", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Staff",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    Birthday = table.Column<string>(maxLength: 150, nullable: true),
-                    Gender = table.Column<int>(),
-                    Name = table.Column<string>(maxLength: 50),
-                    OrgId = table.Column<string>(maxLength: 50),
-                    PayPwd = table.Column<string>(maxLength: 50, nullable: true),
-                    Tel = table.Column<int>(),
-                    User = table.Column<string>(maxLength: 50, nullable: true),
-                    UserName = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    avatar = table.Column<string>(maxLength: 150, nullable: true),
+                    del = table.Column<int>(nullable: false),
+                    name = table.Column<string>(maxLength: 50, nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    position = table.Column<string>(maxLength: 50, nullable: true),
+                    sex = table.Column<int>(nullable: false),
+                    type = table.Column<string>(maxLength: 50, nullable: true),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Staff", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Student",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    Address = table.Column<string>(maxLength: 150, nullable: true),
-                    Balance = table.Column<int>(),
-                    BirthDay = table.Column<int>(),
-                    BirthMonth = table.Column<int>(),
-                    BirthYear = table.Column<string>(maxLength: 50, nullable: true),
-                    ContactName = table.Column<int>(),
-                    Description = table.Column<int>(),
-                    Email = table.Column<string>(maxLength: 20, nullable: true),
-                    Gender = table.Column<int>(),
-                    HomePhone = table.Column<string>(maxLength: 20),
-                    IdCard = table.Column<string>(maxLength: 50),
-                    LoginTime = table.Column<string>(maxLength: 20, nullable: true),
-                    Mobile = table.Column<string>(maxLength: 20, nullable: true),
-                    Nickname = table.Column<string>(maxLength: 50, nullable: true),
-                    OtherContactPhone = table.Column<string>(maxLength: 30, nullable: true),
-                    OtherRelation = table.Column<string>(maxLength: 30, nullable: true),
-                    OtherRelation2 = table.Column<string>(maxLength: 1000, nullable: true),
-                    PromoterCode = table.Column<int>(),
-                    TalkingCoin = table.Column<int>(),
-                    YaYaMathBalanceTime = table.Column<string>(maxLength: 50, nullable: true),
-                    YaYaMathLoginTime = table.Column<string>(maxLength: 20, nullable: true),
-                    ZfbNo = table.Column<string>(maxLength: 20, nullable: true),
-                    Remark = table.Column<string>(maxLength: 50)
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    avatar = table.Column<string>(maxLength: 150, nullable: true),
+                    birthdayday = table.Column<int>(nullable: false),
+                    birthdaymonth = table.Column<int>(nullable: false),
+                    birthdayyear = table.Column<int>(nullable: false),
+                    classes = table.Column<string>(maxLength: 50, nullable: true),
+                    del = table.Column<int>(nullable: false),
+                    enrollmentyear = table.Column<int>(nullable: false),
+                    idnumber = table.Column<string>(maxLength: 20, nullable: true),
+                    islock = table.Column<int>(nullable: false),
+                    name = table.Column<string>(maxLength: 20, nullable: false),
+                    organ = table.Column<string>(maxLength: 50, nullable: false),
+                    parentname1 = table.Column<string>(maxLength: 20, nullable: true),
+                    parentname2 = table.Column<string>(maxLength: 20, nullable: true),
+                    pinying = table.Column<string>(maxLength: 50, nullable: true),
+                    relationship1 = table.Column<string>(maxLength: 30, nullable: true),
+                    relationship2 = table.Column<string>(maxLength: 30, nullable: true),
+                    remarks = table.Column<string>(maxLength: 1000, nullable: true),
+                    sex = table.Column<int>(nullable: false),
+                    state = table.Column<int>(nullable: false),
+                    studentid = table.Column<string>(maxLength: 50, nullable: true),
+                    telnumber1 = table.Column<string>(maxLength: 20, nullable: true),
+                    telnumber2 = table.Column<string>(maxLength: 20, nullable: true),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Student", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Term",
                 columns: table => new
                 {
-                    id = table.Column<string>(maxLength: 50),
-                    EndDate = table.Column<long>(),
-                    Name = table.Column<string>(maxLength: 1000, nullable: true),
-                    StartDate = table.Column<int>(),
-                    State = table.Column<int>(),
-                    YearId = table.Column<string>(maxLength: 50),
-                    YearOrder = table.Column<int>()
+                    id = table.Column<string>(maxLength: 50, nullable: false),
+                    create = table.Column<long>(nullable: false),
+                    remarks = table.Column<string>(maxLength: 1000, nullable: true),
+                    state = table.Column<int>(nullable: false),
+                    term = table.Column<int>(nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: false),
+                    year = table.Column<int>(nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_Term", x => x.id);
                 });
-    
+
             migrationBuilder.CreateTable(
                 name: "Token",
                 columns: table => new
                 {
-                    key = table.Column<string>(maxLength: 50),
-                    opt = table.Column<string>(maxLength: 50),
-                    data = table.Column<string>(maxLength: 1000, nullable: true),
-                    expire = table.Column<int>(),
-                    timestamp = table.Column<long>()
+                    key = table.Column<string>(maxLength: 50, nullable: false),
+                    wkey = table.Column<string>(maxLength: 50, nullable: true),
+                    token = table.Column<string>(maxLength: 1000, nullable: true),
+                    https = table.Column<int>(nullable: false),
+                    update = table.Column<long>(nullable: false)
                 },
                 constraints: table =>
                 {

@@ -54,8 +54,13 @@ namespace Models
         /// <summary>
         /// 备注
         /// </summary>
-        [StringLength(100)]
-        public string remark { get; set; }
+        [StringLength(500)]
+        public string remarks { get; set; }
+        /// <summary>
+        /// 用途（Purpose枚举）
+        /// </summary>
+        [StringLength(50)]
+        public string purpose { get; set; }
         /// <summary>
         /// 操作员ID
         /// </summary>

@@ -16,7 +16,7 @@ using Newtonsoft.Json;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using App.Models;
+using Models;
 
 
 namespace App.Controllers

@@ -4,7 +4,6 @@ using System.Linq.Expressions;
 using Microsoft.AspNetCore;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
-using Models = App.Models;
 
 namespace App.Controllers
 {

@@ -5,6 +5,8 @@ using System;
 using System.Linq;
 using System.Text;
 using Wlniao;
+using Encoding = System.Text.Encoding;
+using Convert = System.Convert;
 using Wlniao.Text;
 using Wlniao.i;
 

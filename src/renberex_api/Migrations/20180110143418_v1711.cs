@@ -508,7 +508,16 @@ namespace app.Migrations
 
                     b.Property<double>("balance");
 
+                    b.Property<string>("contract")
+                        .HasMaxLength(50);
+
                     b.Property<long>("create");
+
+                    b.Property<string>("createsid")
+                        .HasMaxLength(50);
+
+                    b.Property<string>("feeorder")
+                        .HasMaxLength(50);
 
                     b.Property<int>("ispay");
 
@@ -527,11 +536,18 @@ namespace app.Migrations
                     b.Property<string>("remarks")
                         .HasMaxLength(500);
 
+                    b.Property<string>("sid")
+                        .HasMaxLength(50);
+
+                    b.Property<int>("state");
+
                     b.Property<string>("student")
                         .IsRequired()
                         .HasMaxLength(50);
 
                     b.Property<int>("type");
+
+                    b.Property<long>("update");
 
                     b.Property<string>("wkey")
                         .IsRequired()

@@ -7,15 +7,15 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using Wlniao;
 using Wlniao.Log;
+using Log = Wlniao.Log;
 using Wlniao.Data;
 using Wlniao.OAuth;
 using System.Data;
 
 namespace App.Controllers
 {
-    public class appController : Wlniao.i.iController
+    public partial class appController : Wlniao.i.iController
     {
-        protected Models.MyContext db;
 
 
         /// <summary>

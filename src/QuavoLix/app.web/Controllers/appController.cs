@@ -2,8 +2,9 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using System;
 using Wlniao;
+using Convert = System.Convert;
 using Wlniao.i;
-using app.Models;
+using Models;
 using System.Security.Cryptography;
 using System.Net.Http;
 

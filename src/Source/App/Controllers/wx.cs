@@ -13,7 +13,7 @@ using Wlniao.Log;
 using Wlniao.Text;
 using Wlniao.Serialization;
 using Wlniao.i;
-using App.Models;
+using Models;
 namespace App.Controllers
 {
     public class wxController : Wlniao.i.ucController
