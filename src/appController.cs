@@ -317,7 +317,7 @@ namespace App.Controllers
                         }
                         else
                         {
-                            foreach (var row in db.Classes.Where(c => c.wkey == _wkey && c.organ == school && c.state == 1).OrderByDescending(c => c.sort))
+                            foreach (var row in db.Classes.Where(c => c.wkey == _wkey && c.organ == school && c.state == 1).OrderByDescending(c => c.sort).ToList())
                             {
                                 List<System.Collections.Hashtable> _grades = new List<Hashtable>();
                                 Hashtable _NoGrade = new Hashtable();

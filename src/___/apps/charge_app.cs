@@ -135,7 +135,7 @@ namespace App.Controllers
                         }
                         pager.total = db.Refund.Where(whereLambda).Count();
                         pager.rows = new List<object>();
-                        foreach (var item in db.Refund.Where(whereLambda).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                        foreach (var item in db.Refund.Where(whereLambda).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                         {
                             var student = db.Student.Where(a => a.wkey == _wkey && a.id == item.student).FirstOrDefault();
                             if (student == null || string.IsNullOrEmpty(student.name))
@@ -287,7 +287,7 @@ namespace App.Controllers
                     }
                     pager.total = db.Refund.Where(whereLambda).Count();
                     pager.rows = new List<object>();
-                    foreach (var row in db.Refund.Where(whereLambda).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                    foreach (var row in db.Refund.Where(whereLambda).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                     {
                         var student = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         if (student == null || string.IsNullOrEmpty(student.name))

@@ -364,7 +364,7 @@ namespace App.Controllers
                         }
                         pager.total = db.RetainerFee.Where(exp).Count();
                         pager.rows = new List<object>();
-                        foreach (var row in db.RetainerFee.Where(exp).OrderByDescending(c => c.create).OrderByDescending(c => c.paytime).OrderBy(c=>c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                        foreach (var row in db.RetainerFee.Where(exp).OrderByDescending(c => c.create).OrderByDescending(c => c.paytime).OrderBy(c=>c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                         {
                             string tn = "";
                             if (row.type == -1)

@@ -177,7 +177,7 @@ namespace App.Controllers
             {
                 var query = db.Student.Where(a => a.wkey == _wkey && a.organ == organ && a.state < 2 && a.del == 0);
                 pager.total = query.Count();
-                foreach (var row in query.OrderByDescending(c => c.classes).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                foreach (var row in query.OrderByDescending(c => c.classes).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                 {
                     string balance = select_balance ? db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.id && a.ispay == 1).Sum(a => a.amount).ToString("F2") : "";
                     pager.rows.Add(new { id = row.id, name = row.name, value = row.name, pinying = row.pinying, sid = row.studentid, balance = balance });

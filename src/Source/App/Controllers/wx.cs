@@ -81,7 +81,7 @@ namespace App.Controllers
                     }
 
                     result.total = db.FeeOrder.Where(sy).Count();
-                    var list = db.FeeOrder.Where(sy).OrderByDescending(c => c.create).OrderBy(c => c.ispay).Skip((result.index - 1) * result.size).Take(result.size);
+                    var list = db.FeeOrder.Where(sy).OrderByDescending(c => c.create).OrderBy(c => c.ispay).Skip((result.index - 1) * result.size).Take(result.size).ToList();
                     foreach (var row in list)
                     {
                         string statetext = "";
@@ -307,7 +307,7 @@ namespace App.Controllers
                     if(user != null && !string.IsNullOrEmpty(user.mobile))
                     {
                         var studentIds = Parents.Select(a => a.student).Distinct().ToArray();
-                        foreach (var row in db.Student.Where(a => a.wkey == _wkey && a.del == 0 && !studentIds.Contains(a.id) && (a.telnumber1 == user.mobile || a.telnumber2 == user.mobile)))
+                        foreach (var row in db.Student.Where(a => a.wkey == _wkey && a.del == 0 && !studentIds.Contains(a.id) && (a.telnumber1 == user.mobile || a.telnumber2 == user.mobile)).ToList())
                         {
                             var Parent = db.Parent.Where(a => a.wkey == _wkey && a.sid == user.sid && a.student == row.id).FirstOrDefault();
                             if (Parent == null)
