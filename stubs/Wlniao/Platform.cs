@@ -194,6 +194,11 @@ namespace Wlniao.i
             var data = Data;
             return data.settings.ContainsKey(key) ? data.settings[key] : defaultValue;
         }
+        /// <summary>writes a setting to the platform (kept in the state file)</summary>
+        public void SetSetting(string key, string value)
+        {
+            Platform.Change(Host, state => state.settings[key] = value);
+        }
         public string GetLabel(string key, string defaultValue)
         {
             var data = Data;

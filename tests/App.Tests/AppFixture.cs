@@ -68,6 +68,14 @@ public class AppFixture
     {
         return await (await client.GetAsync(path)).Content.ReadAsStringAsync();
     }
+    public static Dictionary<string, string> Form(params string[] pairs)
+    {
+        var form = new Dictionary<string, string>();
+        for (var i = 0; i < pairs.Length; i += 2) form[pairs[i]] = pairs[i + 1];
+        return form;
+    }
+    public static string Message(JsonElement res) => res.GetProperty(res.TryGetProperty("message", out _) ? "message" : "Message").GetString();
+    public static bool Ok(JsonElement res) => res.TryGetProperty("success", out var s) && s.GetBoolean() || res.TryGetProperty("result", out var r) && r.GetBoolean();
     /// <summary>GET, or POST as a form when data is given; the JSON answer</summary>
     public static async Task<JsonElement> Json(HttpClient client, string path, Dictionary<string, string> data = null)
     {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Models;
+using static App.Tests.AppFixture;
 
 namespace App.Tests;
 
@@ -8,14 +9,7 @@ public class SchoolTests
 {
     readonly HttpClient admin = AppFixture.Client(AppFixture.Admin);
 
-    static Dictionary<string, string> Form(params string[] pairs)
-    {
-        var form = new Dictionary<string, string>();
-        for (var i = 0; i < pairs.Length; i += 2) form[pairs[i]] = pairs[i + 1];
-        return form;
-    }
     async Task<JsonElement> Do(string path, params string[] pairs) => await AppFixture.Json(admin, path, Form(pairs));
-    static string Message(JsonElement res) => res.GetProperty(res.TryGetProperty("message", out _) ? "message" : "Message").GetString();
 
     /// <summary>a new term made current</summary>
     public static async Task<string> CurrentTerm(HttpClient client, int year)

@@ -373,7 +373,7 @@ namespace App.Controllers
             {
                 if (icommon.Setting("SuperId", "") == _sid)
                 {
-                    icommon.Setting("DiscountVerify", "false");
+                    icommon.SetSetting("DiscountVerify", "false");
                     return Json(new { result = true });
                 }
                 else
@@ -385,7 +385,7 @@ namespace App.Controllers
             {
                 if (icommon.Setting("SuperId", "") == _sid)
                 {
-                    icommon.Setting("DiscountVerify", "true");
+                    icommon.SetSetting("DiscountVerify", "true");
                     return Json(new { result = true });
                 }
                 else

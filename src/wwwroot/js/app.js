@@ -65,3 +65,8 @@ function lastSchool(select) {
     var m = document.cookie.match(/(?:^|; )select_organ=([^;]+)/);
     if (m) select.value = decodeURIComponent(m[1]);
 }
+// students of a school found by name, student id or pinyin initials (/ajax/query)
+async function findStudents(select, organ, key) {
+    var list = await api('/ajax/query', { organ: organ, key: key || '' });
+    options(select, list.map(function (s) { return { id: s.id, name: s.name + ':' + s.studentid }; }), 'id', 'name', '请选择学员');
+}
