@@ -66,7 +66,7 @@ public class AppFixture
     }
     public static async Task<string> Get(HttpClient client, string path)
     {
-        return await (await client.GetAsync(path)).Content.ReadAsStringAsync();
+        return WebUtility.HtmlDecode(await (await client.GetAsync(path)).Content.ReadAsStringAsync());
     }
     public static Dictionary<string, string> Form(params string[] pairs)
     {
