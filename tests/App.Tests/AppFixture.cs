@@ -30,6 +30,7 @@ public class AppFixture
         var second = (JObject)data[Host].DeepClone();
         second["wkey"] = "10002";
         data["install.local"] = second;
+        ((JArray)data[Host]["users"]).Add(JObject.FromObject(new { sid = "parent-00000000002", mobile = "13900000009", name = "家长二" }));
         var dir = Directory.CreateTempSubdirectory("school-tests").FullName;
         File.WriteAllText(Path.Combine(dir, "xcenter.json"), data.ToString());
         Environment.SetEnvironmentVariable("WLN_XCENTER_DATA", Path.Combine(dir, "xcenter.json"));

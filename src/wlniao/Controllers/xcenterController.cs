@@ -201,7 +201,7 @@ namespace App.Controllers
             if (!string.IsNullOrEmpty(id))
             {
                 var cxt = new Models.MyContext();
-                var pay = cxt.Pay.Where(a => a.id == id).LastOrDefault();
+                var pay = cxt.Pay.Where(a => a.id == id).ToList().LastOrDefault();
                 if (pay != null)
                 {
                     if (pay.PayCheck(iCommon.CreateByWKey(pay.wkey)).success)

@@ -300,7 +300,6 @@ namespace App.Controllers
             {
                 try
                 {
-                    Response.Cookies.Delete("student");
                     var StudentIdLabel = icommon.GetLabel("studentid", "学号");
                     var Parents = db.Parent.Where(a => a.wkey == _wkey && a.sid == _sid).OrderBy(a => a.bindtime).ToList();
                     var user = Wlniao.i.User.Get(icommon, _sid, "sid");
@@ -324,7 +323,7 @@ namespace App.Controllers
                             }
                             Parents.Add(Parent);
                         }
-                        db.SaveChangesAsync();
+                        db.SaveChanges();
                     }
                     
                     if (Parents.Count > 0)
