@@ -24,7 +24,7 @@ namespace Wlniao.i
         /// <summary>whether a sid names someone this controller serves</summary>
         protected virtual bool Known(string sid)
         {
-            return icommon.Data.accounts.Any(a => a.sid == sid);
+            return !string.IsNullOrEmpty(sid) && icommon.Data.accounts.Any(a => a.sid == sid);
         }
         public override void OnActionExecuting(ActionExecutingContext filterContext)
         {
@@ -43,7 +43,7 @@ namespace Wlniao.i
             _wkey = icommon.wKey;
             _ucenter = "/wx/student";
             var sid = GetRequestNoSecurity("sid");
-            if (!string.IsNullOrEmpty(sid) && Known(sid))
+            if (Known(sid))
             {
                 Response.Cookies.Append(SidCookie, Encryptor.AesEncrypt(sid, icommon.iToken, SidCookie));
             }
@@ -51,10 +51,13 @@ namespace Wlniao.i
             {
                 sid = Encryptor.AesDecrypt(GetCookies(SidCookie), icommon.iToken, SidCookie);
             }
-            if (!string.IsNullOrEmpty(sid) && Known(sid))
+            if (Known(sid))
             {
                 _sid = sid;
-                ViewBag.Organs = Organ.GetList(icommon, _sid);
+                if (string.IsNullOrEmpty(method))
+                {
+                    ViewBag.Organs = Organ.GetList(icommon, _sid);
+                }
             }
             else
             {
@@ -99,7 +102,7 @@ namespace Wlniao.i
         protected override string SidCookie { get { return "wxsid"; } }
         protected override bool Known(string sid)
         {
-            return icommon.Data.users.Any(a => a.sid == sid);
+            return !string.IsNullOrEmpty(sid) && icommon.Data.users.Any(a => a.sid == sid);
         }
     }
 }

@@ -51,14 +51,28 @@ namespace Wlniao.i
         {
             get { var f = Config.GetEnvironment("WLN_XCENTER_STATE"); return string.IsNullOrEmpty(f) ? "xcenter.state.json" : f; }
         }
+        // the parsed data file (read again when it changes) and the state (replaced whole on each change)
+        static string dataPath, statePath;
+        static DateTime dataTime;
+        static Dictionary<string, TenantData> data;
+        static Dictionary<string, TenantState> states;
         public static TenantData Tenant(string host)
         {
             if (string.IsNullOrEmpty(host) || !File.Exists(DataFile))
             {
                 return null;
             }
-            var all = JsonConvert.DeserializeObject<Dictionary<string, TenantData>>(File.ReadAllText(DataFile));
-            return all.ContainsKey(host) ? all[host] : null;
+            lock (locker)
+            {
+                var time = File.GetLastWriteTimeUtc(DataFile);
+                if (data == null || dataPath != DataFile || dataTime != time)
+                {
+                    data = JsonConvert.DeserializeObject<Dictionary<string, TenantData>>(File.ReadAllText(DataFile));
+                    dataPath = DataFile;
+                    dataTime = time;
+                }
+                return data.ContainsKey(host) ? data[host] : null;
+            }
         }
         static Dictionary<string, TenantState> LoadState()
         {
@@ -70,8 +84,12 @@ namespace Wlniao.i
         {
             lock (locker)
             {
-                var all = LoadState();
-                return all.ContainsKey(host) ? all[host] : new TenantState();
+                if (states == null || statePath != StateFile)
+                {
+                    states = LoadState();
+                    statePath = StateFile;
+                }
+                return states.ContainsKey(host) ? states[host] : new TenantState();
             }
         }
         /// <summary>changes one host's state and writes it back</summary>
@@ -86,6 +104,8 @@ namespace Wlniao.i
                 }
                 change(all[host]);
                 File.WriteAllText(StateFile, JsonConvert.SerializeObject(all, Formatting.Indented));
+                states = all;
+                statePath = StateFile;
             }
         }
     }
