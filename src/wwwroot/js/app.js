@@ -70,3 +70,11 @@ async function findStudents(select, organ, key) {
     var list = await api('/ajax/query', { organ: organ, key: key || '' });
     options(select, list.map(function (s) { return { id: s.id, name: s.name + ':' + s.studentid }; }), 'id', 'name', '请选择学员');
 }
+// discounts and refunds: the state names, and a row's review buttons (send a draft or a returned one; approve or return a sent one; delete)
+var reviewStates = ['草稿', '已驳回', '待审核', '已审核'];
+function reviews(url, id, state) {
+    var data = ", { id: '" + id + "' }, load)";
+    return (state < 2 ? btn('送审', "op('" + url + "?do=sendto'" + data) : '')
+        + (state == 2 ? btn('审核通过', "op('" + url + "?do=verify'" + data) + btn('驳回', "op('" + url + "?do=reback'" + data) : '')
+        + btn('删除', "op('" + url + "?do=delete'" + data);
+}
