@@ -15,6 +15,8 @@ public class AppFixture
     public const string Admin = "admin-000000000001";
     public const string Teacher = "teacher-00000000001";
     public const string Parent = "parent-00000000001";
+    /// <summary>an account with rights on the school organ-0002 only</summary>
+    public const string Campus = "campus-00000000001";
     public const string School = "organ-0002";
     public const string Url = "http://127.0.0.1:5099";
     public static readonly string Conn = "server=localhost;database=school_test;uid=school;pwd=school";
@@ -30,6 +32,9 @@ public class AppFixture
         var second = (JObject)data[Host].DeepClone();
         second["wkey"] = "10002";
         data["install.local"] = second;
+        ((JArray)data[Host]["accounts"]).Add(JObject.FromObject(new { sid = Campus, name = "东园会计", organs = new[] { School },
+            authorities = new[] { "School_Control", "School_FeeOrder", "School_FeeOrder_Create", "School_Refund", "School_Refund_Editor", "School_Discount",
+                "School_Discount_Editor", "School_Retainer", "School_Retainer_Editor", "School_Student", "School_Student_Editor", "School_Student_Entrance" } }));
         ((JArray)data[Host]["users"]).Add(JObject.FromObject(new { sid = "parent-00000000002", mobile = "13900000009", name = "家长二" }));
         var dir = Directory.CreateTempSubdirectory("school-tests").FullName;
         File.WriteAllText(Path.Combine(dir, "xcenter.json"), data.ToString());

@@ -34,7 +34,7 @@ public class OrderTests
         var c = await ChargeTests.NewFee(admin, "午托费", 50);
         await ChargeTests.ApprovedDiscount(admin, student, a, 0, 0.8);
         await ChargeTests.ApprovedDiscount(admin, student, b, 1, 250);
-        await ChargeTests.ApprovedDiscount(admin, student, c, 2, 20);
+        var twice = await ChargeTests.ApprovedDiscount(admin, student, c, 2, 20);
         var res = await Bill(admin, student, (a, 2), (b, 1), (c, 1));
         Assert.Contains("推送失败：学员未绑定家长账号", Message(res));
         var id = res.GetProperty("id").GetString();
@@ -46,6 +46,19 @@ public class OrderTests
         }
         var pager = await Json(admin, "/feeorder?do=pager&student=" + student);
         Assert.Equal("440.00", pager.GetProperty("rows")[0].GetProperty("amount").GetString());
+        var campus = Client(Campus);
+        Assert.Equal(1, (await Json(campus, "/feeorder?do=pager&student=" + student)).GetProperty("total").GetInt32());
+        var west = await SchoolTests.NewStudent(admin, "西园清单生", "organ-0003");
+        await Bill(admin, west, (await ChargeTests.NewFee(admin, "西园费", 10, "organ-0003"), 1));
+        foreach (var query in new[] { "student=" + west, "school=organ-0003" })
+        {
+            Assert.Equal("您暂无进行当前操作的权限", Message(await Json(campus, "/feeorder?do=pager&" + query)));
+        }
+        using (var db = new MyContext())
+        {
+            db.Discount.Single(x => x.id == twice).times = 2;
+            db.SaveChanges();
+        }
         var pay = await Json(admin, "/topay?from=feeorder&fromid=" + id);
         var payId = pay.GetProperty("id").GetString();
         Assert.Contains("￥440.00", await Get(admin, "/pay?id=" + payId));
@@ -54,8 +67,12 @@ public class OrderTests
         {
             var order = db.FeeOrder.Single(x => x.id == id);
             Assert.Equal((1, 440d, payId), (order.ispay, order.paid, order.payid));
-            Assert.Equal(new[] { 0, 0, 0 }, db.Discount.Where(x => x.student == student).Select(x => x.times).ToArray());
+            Assert.Equal(new[] { 0, 0, 1 }, db.Discount.Where(x => x.student == student).OrderBy(x => x.mode).Select(x => x.times).ToArray());
         }
+        // paying is counted once: asking to pay again, or opening the paid bill, uses no discount
+        await Json(admin, "/topay?from=feeorder&fromid=" + id);
+        await admin.GetAsync("/pay?id=" + payId);
+        using (var db = new MyContext()) Assert.Equal(1, db.Discount.Single(x => x.id == twice).times);
     }
 
     [Fact]

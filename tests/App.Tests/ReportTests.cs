@@ -13,12 +13,12 @@ public class ReportTests
     static readonly SemaphoreSlim once = new SemaphoreSlim(1);
     static string student;
 
-    async Task Pay(string from, string id, double amount)
+    async Task Pay(string from, string id, double amount, string payway = "1")
     {
         var pay = (await Json(admin, "/topay?from=" + from + "&fromid=" + id)).GetProperty("id").GetString();
-        await Json(admin, "/pay?id=" + pay + "&do=confirm", Form("payway", "1", "payamount", amount.ToString()));
+        await Json(admin, "/pay?id=" + pay + "&do=confirm", Form("payway", payway, "payamount", amount.ToString()));
     }
-    /// <summary>a paid and an unpaid order, a paid deposit and a verified refund of one student, made once</summary>
+    /// <summary>a paid (cash) and an unpaid order, an order paid by transfer (way 5), a paid deposit and a verified refund of one student, made once</summary>
     async Task<string> Records()
     {
         await once.WaitAsync();
@@ -30,6 +30,7 @@ public class ReportTests
             var fee = await ChargeTests.NewFee(admin, "报表费", 100, Organ);
             await Pay("feeorder", (await OrderTests.Bill(admin, id, (fee, 1))).GetProperty("id").GetString(), 100);
             await OrderTests.Bill(admin, id, (fee, 2));
+            await Pay("feeorder", (await OrderTests.Bill(admin, id, (await ChargeTests.NewFee(admin, "代扣费", 80, Organ), 1))).GetProperty("id").GetString(), 80, "5");
             await Pay("retainer", (await Json(admin, "/retainer?do=set", Form("student", id, "type", "2", "amount", "60", "purpose", "Purpose-Other"))).GetProperty("id").GetString(), 60);
             await Json(admin, "/refund?do=set", Form("student", id, "feescale", fee, "count", "1", "amount", "30", "reasons", "退学"));
             using (var db = new MyContext())
@@ -68,6 +69,8 @@ public class ReportTests
         await Records();
         var month = await Report("skhzb", Month);
         Assert.Matches("报表费</td>.*>100.00</td>", month);
+        // cash, card, online, prepaid, other (transfer), total
+        Assert.Matches("代扣费</td><td[^>]*>80.00</td><td[^>]*>1</td>(<td[^>]*></td>){4}<td[^>]*>80.00</td><td[^>]*>80.00</td>", month);
         Assert.DoesNotContain("报表费", await Report("skhzb", LastYear));
         Assert.Contains("报表开始时间未选择", await Get(admin, "/chart/skhzb?organ=" + Organ));
         Assert.Contains("您暂无进行当前操作的权限", await Get(Client(Teacher), "/chart/skhzb?organ=" + Organ + Month));
@@ -79,6 +82,7 @@ public class ReportTests
         Assert.Contains("/chart/", await Get(admin, "/feechart"));
         Assert.Contains("qfmxb", await Get(admin, "/chart/index?organ=" + Organ + Month));
         Assert.True(Ok(await Json(admin, "/chart/export2xls", Form("table", "<tr><td>导出</td></tr>"))));
+        Assert.True(Ok(await Json(Client(Teacher), "/chart/export2xls", Form("table", "<tr><td>别人的</td></tr>"))));
         var xls = await admin.GetAsync("/chart/export2xls?name=report");
         Assert.Equal(("attachment", "report.xls"), (xls.Content.Headers.ContentDisposition.DispositionType, xls.Content.Headers.ContentDisposition.FileName));
         Assert.Contains("<tr><td>导出</td></tr>", await xls.Content.ReadAsStringAsync());

@@ -22,9 +22,11 @@ public class WxTests
         var student = await SchoolTests.NewStudent(admin, "家长娃", School, "13800000001");
         var fee = await ChargeTests.NewFee(admin, "家长费", 120);
         var order = (await OrderTests.Bill(admin, student, (fee, 1))).GetProperty("id").GetString();
-        var other = (await OrderTests.Bill(admin, await SchoolTests.NewStudent(admin, "别家娃"), (fee, 1))).GetProperty("id").GetString();
+        var otherStudent = await SchoolTests.NewStudent(admin, "别家娃");
+        var other = (await OrderTests.Bill(admin, otherStudent, (fee, 1))).GetProperty("id").GetString();
 
         var parent = await ParentClient(AppFixture.Parent);
+        Assert.False(Ok(await Json(parent, "/wx/student?do=select", Form("student", otherStudent))));
         Assert.True(Ok(await Json(parent, "/wx/student?do=select", Form("student", student))));
         Assert.Contains("家长娃", await Get(parent, "/wx/student"));
         Assert.Equal(order, (await Json(parent, "/wx/orderlist?do=list&state=0")).GetProperty("rows")[0].GetProperty("id").GetString());
@@ -61,6 +63,9 @@ public class WxTests
     {
         var parent = await ParentClient("parent-00000000002");
         Assert.Contains("暂无绑定的学员信息", await Get(parent, "/wx/student"));
+        await SchoolTests.CurrentTerm(admin, 2061);
+        var order = (await OrderTests.Bill(admin, await SchoolTests.NewStudent(admin, "无关娃"), (await ChargeTests.NewFee(admin, "无关费", 5), 1))).GetProperty("id").GetString();
+        Assert.Contains("缴费清单无效", await Get(parent, "/wx/orderview?id=" + order));
         Assert.True(Ok(await Json(parent, "/wx/ajax?do=logout")));
     }
 }

@@ -95,7 +95,7 @@ namespace Models
                 NeedSave = true;
                 db = new MyContext();
             }
-            if (from == "feeorder")
+            if (from == "feeorder" && db.FeeOrder.Any(a => a.wkey == this.wkey && a.id == fromid && a.ispay == 0))
             {
                 string[] discountIds = db.FeeOrderDetail.Where(a => a.wkey == this.wkey && a.feeorder == fromid && !string.IsNullOrEmpty(a.discountid)).Select(a => a.discountid).ToArray();
                 if (discountIds.Length > 0)
@@ -146,6 +146,10 @@ namespace Models
                     }
                 }
             }
+            if (NeedSave)
+            {
+                db.Dispose();
+            }
         }
         public void CreatePayId()
         {
@@ -159,7 +163,7 @@ namespace Models
                 var chk = icommon.QueryWxPay(this.payid);
                 if (chk.success && chk.data != null && chk.data.ContainsKey("ispay") && chk.data["ispay"].ToString().ToLower() == "true")
                 {
-                    MyContext db = new MyContext();
+                    using MyContext db = new MyContext();
                     this.payway = 3;
                     this.paytime = chk.data.ContainsKey("paytime") ? Wlniao.Convert.ToLong(chk.data["paytime"]) : DateTools.GetUnix();
                     this.payamount = chk.data.ContainsKey("payamount") ? Wlniao.Convert.ToDouble(chk.data["payamount"].ToString()) : 0;
@@ -184,7 +188,7 @@ namespace Models
                 return res;
             }
             bool isNewPay = false;
-            MyContext db = new MyContext();
+            using MyContext db = new MyContext();
             res.data = db.Pay.Where(a => a.wkey == wkey && a.from == from && a.fromid == fromid).FirstOrDefault();
             if (null == res.data || string.IsNullOrEmpty(res.data.id))
             {

@@ -122,6 +122,12 @@ namespace App.Controllers
                     pager.message = "请选择需要管理的校园";
                     return Json(pager);
                 }
+                var organ = string.IsNullOrEmpty(student) ? school : db.Student.Where(a => a.wkey == _wkey && a.id == student).Select(a => a.organ).FirstOrDefault();
+                if (!PermissionOrgan(organ, "School_FeeOrder", _sid))
+                {
+                    pager.message = "您暂无进行当前操作的权限";
+                    return Json(pager);
+                }
                 var query = db.FeeOrder.Where(a => a.wkey == _wkey && (string.IsNullOrEmpty(student) ? a.organ == school : a.student == student));
                 pager.total = query.Count();
                 foreach (var row in query.OrderByDescending(a => a.create).Skip(pager.skip).Take(pager.size).ToList())

@@ -26,9 +26,9 @@ namespace App.Controllers
         /// </summary>
         DateTime end = DateTime.MinValue;
         /// <summary>
-        /// 缓存的导出内容
+        /// 缓存的导出内容（按登录账号）
         /// </summary>
-        static string exportCache = "";
+        static System.Collections.Concurrent.ConcurrentDictionary<string, string> exportCache = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
         //单元格的边框样式
         static string borderStyle = "0.5pt solid #111111";
         //汇总行的背景样式
@@ -106,10 +106,10 @@ namespace App.Controllers
         {
             if (Request.Method == "POST" && Request.Form.ContainsKey("table"))
             {
-                exportCache = (string)Request.Form["table"];
-                return Json(new { success = true, length = exportCache.Length });
+                exportCache[_sid] = (string)Request.Form["table"];
+                return Json(new { success = true, length = exportCache[_sid].Length });
             }
-            else if (!string.IsNullOrEmpty(exportCache))
+            else if (exportCache.TryGetValue(_sid, out string table) && !string.IsNullOrEmpty(table))
             {
                 string name = GetRequest("name", "");
                 if (string.IsNullOrEmpty(name))
@@ -124,7 +124,7 @@ namespace App.Controllers
                 xls += "td{border-collapse:collapse;font-family:宋体;font-size:10pt;padding:2pt;text-align:center;border:" + borderStyle + "}";
                 xls += "</style></head>\n";
                 xls += "<body>\n";
-                xls += exportCache.Replace("<br>", "").Replace("<br >", "").Replace("<br/>", "");
+                xls += table.Replace("<br>", "").Replace("<br >", "").Replace("<br/>", "");
                 xls += "\n</body>\n";
                 xls += "</html>";
                 Response.Headers.Add("strLength", xls.Length.ToString());
@@ -326,7 +326,7 @@ namespace App.Controllers
                 }
                 tbody += "<td style=\"text-align:right;border:" + borderStyle + "\">" + items.Where(a => a.payway == 3 || a.payway == 4).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
                 tbody += "<td style=\"text-align:right;border:" + borderStyle + "\">" + items.Where(a => a.payway == 6).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
-                tbody += "<td style=\"text-align:right;border:" + borderStyle + "\">" + items.Where(a => a.payway == 3 || a.payway == 7).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
+                tbody += "<td style=\"text-align:right;border:" + borderStyle + "\">" + items.Where(a => a.payway == 5 || a.payway == 7).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
                 tbody += "<td style=\"text-align:right;border:" + borderStyle + "\">" + items.Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
                 tbody += "<td style=\"border:" + borderStyle + "\"></td>";
                 tbody += "</tr>";
@@ -350,7 +350,7 @@ namespace App.Controllers
                 }
                 tf += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 3 || a.payway == 4).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
                 tf += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 6).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
-                tf += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 3 || a.payway == 7).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
+                tf += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 5 || a.payway == 7).Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
                 tf += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Sum(a => (a.amount - a.discount)).ToString("F2") + "</td>";
                 tf += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 tf += "</tr>";
@@ -445,7 +445,7 @@ namespace App.Controllers
                 .Where(a => a.paytime >= Wlniao.DateTools.GetUnix(start) && a.paytime <= Wlniao.DateTools.GetUnix(end))
                 .ToList();
             var spanKey = "";
-            foreach (var item in list.OrderBy(a => a.paytime).OrderBy(a => a.payid))
+            foreach (var item in list.OrderBy(a => a.paytime).ThenBy(a => a.payid))
             {
                 var spanTd = "";
                 if (item.payid != spanKey)

@@ -200,7 +200,7 @@ namespace App.Controllers
         {
             if (!string.IsNullOrEmpty(id))
             {
-                var cxt = new Models.MyContext();
+                using var cxt = new Models.MyContext();
                 var pay = cxt.Pay.Where(a => a.id == id).ToList().LastOrDefault();
                 if (pay != null)
                 {

@@ -81,7 +81,7 @@ namespace App.Controllers
                     }
 
                     result.total = db.FeeOrder.Where(sy).Count();
-                    var list = db.FeeOrder.Where(sy).OrderByDescending(c => c.create).OrderBy(c => c.ispay).Skip((result.index - 1) * result.size).Take(result.size).ToList();
+                    var list = db.FeeOrder.Where(sy).OrderByDescending(c => c.create).ThenBy(c => c.ispay).Skip((result.index - 1) * result.size).Take(result.size).ToList();
                     foreach (var row in list)
                     {
                         string statetext = "";
@@ -175,7 +175,7 @@ namespace App.Controllers
             else {
                 var row = db.FeeOrder.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
                 List<FeeOrderDetail> FeeOrderDetails;
-                if (row == null || (!string.IsNullOrEmpty(_student) && row.student != _student))
+                if (row == null || (!string.IsNullOrEmpty(_student) ? row.student != _student : !db.Parent.Any(a => a.wkey == _wkey && a.sid == _sid && a.student == row.student)))
                 {
                     errorMsg = "缴费清单无效";
                 }
@@ -244,7 +244,7 @@ namespace App.Controllers
                     ViewBag.Create = Wlniao.DateTools.FormatUnix(row.create, "yyyy-MM-dd HH:mm:ss");
                 }
 
-                FeeOrderDetails = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == id).OrderBy(a=>a.feescale).OrderByDescending(a=>a.count).ToList();
+                FeeOrderDetails = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == id).OrderBy(a=>a.feescale).ThenByDescending(a=>a.count).ToList();
                 if (FeeOrderDetails.Count > 0)
                 {
                     var html = "";
@@ -293,6 +293,10 @@ namespace App.Controllers
         {
             if (method == "select")
             {
+                if (!db.Parent.Any(a => a.wkey == _wkey && a.sid == _sid && a.student == GetRequest("student", "")))
+                {
+                    return Json(new { success = false, message = "所选学员未绑定您的账号" });
+                }
                 Response.Cookies.Append("student", Wlniao.Encryptor.AesEncrypt(GetRequest("student", ""), "student" + icommon.wKey, ""));
                 return Json(new { success = true });
             }
@@ -449,6 +453,10 @@ namespace App.Controllers
             if (method == "check")
             {
                 var _Pay = db.Pay.Where(a => a.wkey == _wkey && a.id == payid).FirstOrDefault();
+                if (_Pay == null)
+                {
+                    return Json(new { success = false, message = "要支付的订单无效" });
+                }
                 _Pay.PayCheck(iCommon.CreateByWKey(_Pay.wkey));
                 if (_Pay.paytime > 0)
                 {
