@@ -9,6 +9,8 @@ public class ChargeTests
 {
     readonly HttpClient admin = Client(Admin);
     async Task<JsonElement> Do(string path, params string[] pairs) => await Json(admin, path, Form(pairs));
+    /// <summary>a student and a fee item of organ-0003, and an account with rights on organ-0002 only</summary>
+    async Task<(string, string, HttpClient)> OtherSchool(string name) => (await SchoolTests.NewStudent(admin, name, "organ-0003"), await NewFee(admin, name + "费", 10, "organ-0003"), Client(Campus));
 
     public static async Task<string> NewFee(HttpClient client, string name, double price, string organ = School)
     {
@@ -57,6 +59,19 @@ public class ChargeTests
         }
         Assert.Equal("禁止删除已缴费的记录", Message(await Do("/retainer?do=del", "id", paid)));
         Assert.Equal("定金￥0.00，预缴费用￥300.00，已抵扣￥0.00，总余额￥300.00", Message(await Json(admin, "/retainer?do=total&school=organ-0003")));
+        // newest first: the records are made in one second, so their times are set apart here, against the order of their ids
+        using (var db = new MyContext())
+        {
+            var rows = db.RetainerFee.Where(a => a.student == student).OrderBy(a => a.id).ToList();
+            for (var i = 0; i < rows.Count; i++) rows[i].create = 1000 + i;
+            db.SaveChanges();
+            var newest = rows.Select(a => a.id).Reverse().ToArray();
+            Assert.Equal(newest, (await Json(admin, "/retainer?do=pager&student=" + student)).GetProperty("rows").EnumerateArray().Select(a => a.GetProperty("id").GetString()).ToArray());
+        }
+        Assert.Equal("提交失败，要编辑的记录无效", Message(await Do("/retainer?do=set", "student", "no-such-student", "type", "1", "amount", "5", "purpose", "Purpose-BJF")));
+        var (west, _, campus) = await OtherSchool("西园预缴生");
+        Assert.Equal("您暂无进行当前操作的权限", Message(await Json(campus, "/retainer?do=set", Form("organ", School, "student", west, "type", "1", "amount", "5", "purpose", "Purpose-BJF"))));
+        Assert.Equal("您暂无进行当前操作的权限", Message(await Json(campus, "/retainer?do=pager&student=" + student)));
     }
 
     [Fact]
@@ -72,6 +87,9 @@ public class ChargeTests
             Assert.Equal(3, db.Discount.Single(a => a.id == id).state);
         }
         Assert.Equal("您暂无进行当前操作的权限", Message(await Json(Client(Teacher), "/discountall?do=stop")));
+        var (west, westFee, campus) = await OtherSchool("西园优惠生");
+        Assert.Equal("您暂无进行当前操作的权限", Message(await Json(campus, "/discount?do=set", Form("organ", School, "student", west, "feescale", westFee, "mode", "2", "quotiety", "5", "reasons", "r"))));
+        Assert.Equal("您暂无进行当前操作的权限", Message(await Json(campus, "/discountall?do=pager")));
         Assert.True(Ok(await Do("/discountall?do=stop")));
         try
         {
@@ -112,5 +130,11 @@ public class ChargeTests
         Assert.True(Ok(await Do("/refundall?do=verify", "id", id)));
         var row = (await Json(admin, "/refund?do=pager&student=" + student)).GetProperty("rows")[0];
         Assert.Equal(3, row.GetProperty("state").GetInt32());
+        var (west, westFee, campus) = await OtherSchool("西园退费生");
+        Assert.Equal("您暂无进行当前操作的权限", Message(await Json(campus, "/refund?do=set", Form("organ", School, "student", west, "feescale", westFee, "count", "1", "amount", "5", "reasons", "r"))));
+        foreach (var list in new[] { "/refund?do=pager&school=organ-0003", "/refundall?do=pager" })
+        {
+            Assert.Equal("您暂无进行当前操作的权限", Message(await Json(campus, list)));
+        }
     }
 }

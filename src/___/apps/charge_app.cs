@@ -63,6 +63,10 @@ namespace App.Controllers
                 {
                     return Json(new Wlniao.i.iJson<string>("提交失败，要编辑的记录无效"));
                 }
+                if (!PermissionOrgan(student.organ, "School_Refund_Editor", _sid))
+                {
+                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                }
                 Models.Refund row = new Models.Refund
                 {
                     id = Models.MyContext.NewId(),
@@ -116,6 +120,10 @@ namespace App.Controllers
                 {
                     pager.message = "请选择需要管理的校园";
                 }
+                else if (!PermissionOrgan(string.IsNullOrEmpty(_student) ? _school : db.Student.Where(a => a.wkey == _wkey && a.id == _student).Select(a => a.organ).FirstOrDefault(), "School_Refund", _sid))
+                {
+                    pager.message = "您暂无进行当前操作的权限";
+                }
                 else
                 {
                     try
@@ -140,7 +148,7 @@ namespace App.Controllers
                             var student = db.Student.Where(a => a.wkey == _wkey && a.id == item.student).FirstOrDefault();
                             if (student == null || string.IsNullOrEmpty(student.name))
                             {
-                                return Json(new Wlniao.i.iJson<string>("提交失败，要编辑的记录无效"));
+                                continue;
                             }
                             pager.rows.Add(new
                             {
@@ -278,6 +286,11 @@ namespace App.Controllers
                 Wlniao.Data.Pager<object> pager = new Wlniao.Data.Pager<object>();
                 pager.index = GetRequestInt("page");
                 pager.size = GetRequestInt("rows");
+                if (!Permission("School_Refund_VerifyAll", ""))
+                {
+                    pager.message = "您暂无进行当前操作的权限";
+                    return Json(pager);
+                }
                 try
                 {
                     Expression<Func<Models.Refund, bool>> whereLambda = c => c.wkey == _wkey ;
@@ -292,7 +305,7 @@ namespace App.Controllers
                         var student = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         if (student == null || string.IsNullOrEmpty(student.name))
                         {
-                            return Json(new Wlniao.i.iJson<string>("提交失败，要编辑的记录无效"));
+                            continue;
                         }
                         pager.rows.Add(new
                         {

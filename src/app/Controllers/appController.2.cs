@@ -237,6 +237,14 @@ namespace App.Controllers
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
                 var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
+                if (stu == null)
+                {
+                    return Json(new { message = "提交失败，要编辑的记录无效" });
+                }
+                else if (!PermissionOrgan(stu.organ, "School_Retainer_Editor", _sid))
+                {
+                    return Json(new { message = "您暂无进行当前操作的权限" });
+                }
                 var row = new RetainerFee() { id = MyContext.NewId(), wkey = _wkey, organ = stu.organ, student = student, amount = amou, create = DateTools.GetUnix(), type = type, paytime = 0, ispay = 0, payid = "",purpose=purpose,remarks=remarks };
                 db.Add(row);
                 if (db.SaveChanges() > 0)
@@ -281,6 +289,14 @@ namespace App.Controllers
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
                 var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
+                if (stu == null)
+                {
+                    return Json(new { message = "提交失败，要编辑的记录无效" });
+                }
+                else if (!PermissionOrgan(stu.organ, "School_Retainer_Editor", _sid))
+                {
+                    return Json(new { message = "您暂无进行当前操作的权限" });
+                }
                 var row = new RetainerFee() { id = MyContext.NewId(), wkey = _wkey, organ = stu.organ, student = student, amount = 0-amou, create = DateTools.GetUnix(), type = 4, paytime = 0, ispay = 0, payid = "", remarks = remarks };
                 db.Add(row);
                 if (db.SaveChanges() > 0)
@@ -337,6 +353,10 @@ namespace App.Controllers
                 {
                     pager.message = "请选择需要管理的校园";
                 }
+                else if (!PermissionOrgan(string.IsNullOrEmpty(student) ? school : db.Student.Where(a => a.wkey == _wkey && a.id == student).Select(a => a.organ).FirstOrDefault(), "School_Retainer", _sid))
+                {
+                    pager.message = "您暂无进行当前操作的权限";
+                }
                 else
                 {
                     try
@@ -364,7 +384,7 @@ namespace App.Controllers
                         }
                         pager.total = db.RetainerFee.Where(exp).Count();
                         pager.rows = new List<object>();
-                        foreach (var row in db.RetainerFee.Where(exp).OrderByDescending(c => c.create).OrderByDescending(c => c.paytime).OrderBy(c=>c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
+                        foreach (var row in db.RetainerFee.Where(exp).OrderByDescending(c => c.create).ThenByDescending(c => c.paytime).ThenBy(c=>c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                         {
                             string tn = "";
                             if (row.type == -1)

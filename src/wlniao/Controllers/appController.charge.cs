@@ -65,6 +65,10 @@ namespace App.Controllers
                 {
                     return Json(new { message = "提交失败，要编辑的记录无效" });
                 }
+                if (PermissionOrgan(stu.organ, "School_Discount_Editor", _sid) == false)
+                {
+                    return Json(new { message = "您暂无进行当前操作的权限" });
+                }
                 var _row = new Models.Discount
                 {
                     id = Models.MyContext.NewId(),
@@ -131,6 +135,10 @@ namespace App.Controllers
                 if (string.IsNullOrEmpty(_student) && string.IsNullOrEmpty(_school))
                 {
                     _page.message = "请选择需要管理的校园";
+                }
+                else if (!PermissionOrgan(string.IsNullOrEmpty(_student) ? _school : db.Student.Where(a => a.wkey == _wkey && a.id == _student).Select(a => a.organ).FirstOrDefault(), "School_Discount", _sid))
+                {
+                    _page.message = "您暂无进行当前操作的权限";
                 }
                 else
                 {
@@ -317,6 +325,11 @@ namespace App.Controllers
                 var _page = new Pager<object>();
                 _page.index = GetRequestInt("page");
                 _page.size = GetRequestInt("rows");
+                if (!Permission("School_Discount_VerifyAll", ""))
+                {
+                    _page.message = "您暂无进行当前操作的权限";
+                    return Json(_page);
+                }
                 try
                 {
                     Expression<Func<Models.Discount, bool>> exp = c => c.wkey == _wkey;
