@@ -105,7 +105,7 @@ namespace App.Controllers
                     }
                     rt.total = db.Term.Where(where).Count();
                     rt.rows = new List<object>();
-                    foreach (var row in db.Term.Where(where).OrderByDescending(a => a.term).OrderByDescending(a => a.year).Skip((rt.index - 1) * rt.size).Take(rt.size))
+                    foreach (var row in db.Term.Where(where).OrderByDescending(a => a.year).ThenByDescending(a => a.term).Skip((rt.index - 1) * rt.size).Take(rt.size))
                     {
                         rt.rows.Add(new { id = row.id, year = row.year, term = row.term, state = row.state, remarks = row.remarks, create = DateTools.FormatUnix(row.create,"yyyy年MM月dd日") });
                     }
@@ -210,13 +210,13 @@ namespace App.Controllers
             {
                 string defVal = "";
                 List<object> list = new List<object>();
-                foreach (var row in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+                foreach (var row in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
                 {
                     if (row.state == 1)
                     {
                         defVal = row.id;
                     }
-                    list.Add(new { id = row.id, name = row.name, year = row.year, term = row.term, state = row.remarks });
+                    list.Add(new { id = row.id, name = row.name, year = row.year, term = row.term, state = row.state });
                 }
                 return Json(new { rows = list, defVal = defVal });
             }
@@ -338,9 +338,9 @@ namespace App.Controllers
                                     id = row.id + ":" + (grade == null || string.IsNullOrEmpty(grade.grade) ? "null" : grade.grade),
                                     term = _term.name,
                                     grade = row.name,
-                                    count = db.Entrance.Where(a => a.wkey == row.wkey && a.classes == row.id).Count(),
+                                    count = db.Entrance.Where(a => a.wkey == row.wkey && a.classes == row.id && a.term == term).Count(),
                                     classes = row.id,
-                                    prevname = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : db.Entrance.Where(a => a.wkey == row.wkey && a.classes == prev.id).Count() + "",
+                                    prevname = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : db.Entrance.Where(a => a.wkey == row.wkey && a.classes == prev.classes && a.term == prev.term).Count() + "",
                                     prev = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : prev.id,
                                     option = _grades,
                                     remarks = row.remarks
@@ -472,7 +472,11 @@ namespace App.Controllers
             }
             else if (method == "del")
             {
-                var model = db.Staff.Where(a => a.id == Id).FirstOrDefault();
+                var model = db.Staff.Where(a => a.wkey == _wkey && a.id == Id).FirstOrDefault();
+                if (model != null && !PermissionOrgan(model.organ, "School_Control"))
+                {
+                    return NoPermission();
+                }
                 if (model != null)
                 {
                     model.del = 1;

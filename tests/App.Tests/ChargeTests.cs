@@ -59,11 +59,11 @@ public class ChargeTests
         }
         Assert.Equal("禁止删除已缴费的记录", Message(await Do("/retainer?do=del", "id", paid)));
         Assert.Equal("定金￥0.00，预缴费用￥300.00，已抵扣￥0.00，总余额￥300.00", Message(await Json(admin, "/retainer?do=total&school=organ-0003")));
-        // newest first: the records are made in one second, so their times are set apart here, against the order of their ids
+        // newest first among the paid: the records are made in one second, so their times are set apart here, against the order of their ids
         using (var db = new MyContext())
         {
             var rows = db.RetainerFee.Where(a => a.student == student).OrderBy(a => a.id).ToList();
-            for (var i = 0; i < rows.Count; i++) rows[i].create = 1000 + i;
+            for (var i = 0; i < rows.Count; i++) (rows[i].create, rows[i].paytime) = (1000 + i, 2000);
             db.SaveChanges();
             var newest = rows.Select(a => a.id).Reverse().ToArray();
             Assert.Equal(newest, (await Json(admin, "/retainer?do=pager&student=" + student)).GetProperty("rows").EnumerateArray().Select(a => a.GetProperty("id").GetString()).ToArray());

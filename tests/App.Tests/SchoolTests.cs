@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Models;
 using static App.Tests.AppFixture;
 
@@ -62,6 +63,18 @@ public class SchoolTests
         Assert.True((await Do("/grade?do=set", "term", term, "classes", cls, "grade", "Grade-2")).GetProperty("success").GetBoolean());
         var pager = await AppFixture.Json(admin, "/grade?do=pager&school=" + AppFixture.School + "&term=" + term);
         Assert.Contains(pager.GetProperty("rows").EnumerateArray(), a => a.GetProperty("id").GetString() == cls + ":Grade-2");
+        // a term later: the head count is this term's, and the previous term's grade of the class counts its own
+        await Do("/entrance?do=set", "ids", await NewStudent(admin, "上期生"), "term", term, "classes", cls, "entertime", "2033-09-01");
+        using (var db = new MyContext())
+        {
+            db.Grade.Single(a => a.term == term && a.classes == cls).create -= 100;
+            db.SaveChanges();
+        }
+        var next = await CurrentTerm(admin, 2036);
+        await Do("/grade?do=set", "term", next, "classes", cls, "grade", "Grade-3");
+        await Do("/entrance?do=set", "ids", await NewStudent(admin, "本期生一") + "," + await NewStudent(admin, "本期生二"), "term", next, "classes", cls, "entertime", "2036-09-01");
+        var row = (await AppFixture.Json(admin, "/grade?do=pager&rows=100&school=" + AppFixture.School + "&term=" + next)).GetProperty("rows").EnumerateArray().Single(a => a.GetProperty("classes").GetString() == cls);
+        Assert.Equal((2, "1"), (row.GetProperty("count").GetInt32(), row.GetProperty("prevname").GetString()));
     }
 
     [Fact]
@@ -73,8 +86,14 @@ public class SchoolTests
         Assert.Equal("教师", row.GetProperty("type").GetString());
         var id = row.GetProperty("id").GetString();
         Assert.Equal("王老师", (await AppFixture.Json(admin, "/staff?do=get&id=" + id)).GetProperty("name").GetString());
+        Assert.Equal("您暂无进行当前操作的权限", Message(await AppFixture.Json(Client(Campus), "/staff?do=del", Form("id", id))));
         await Do("/staff?do=del", "id", id);
         Assert.Equal(0, (await AppFixture.Json(admin, "/staff?do=pager&school=organ-0003")).GetProperty("total").GetInt32());
+        using var db = new MyContext();
+        db.Staff.Add(new Staff { id = "staff-of-10002", wkey = "10002", organ = AppFixture.School, name = "他园老师", type = "StaffType-JS", position = "", avatar = "" });
+        db.SaveChanges();
+        Assert.Equal("要删除的记录无效", Message(await Do("/staff?do=del", "id", "staff-of-10002")));
+        Assert.Equal(0, db.Staff.AsNoTracking().Single(a => a.id == "staff-of-10002").del);
     }
 
     [Fact]
@@ -82,8 +101,13 @@ public class SchoolTests
     {
         var east = await NewClass(admin, AppFixture.School);
         var west = await NewClass(admin, "organ-0003");
-        var rows = (await AppFixture.Json(admin, "/classes?do=pager&rows=100&school=organ-0003")).GetProperty("rows").EnumerateArray().Select(a => a.GetProperty("id").GetString()).ToList();
+        await NewClass(admin, "organ-0003");
+        await NewClass(admin, "organ-0003");
+        var list = (await AppFixture.Json(admin, "/classes?do=pager&rows=100&school=organ-0003")).GetProperty("rows").EnumerateArray();
+        var rows = list.Select(a => a.GetProperty("id").GetString()).ToList();
         Assert.Contains(west, rows);
+        var names = list.Select(a => a.GetProperty("name").GetString()).ToList();
+        Assert.Equal(names.OrderBy(a => a, StringComparer.Ordinal), names);
         Assert.DoesNotContain(east, rows);
         Assert.Equal("organ-0003", (await AppFixture.Json(admin, "/classes?do=get&id=" + west)).GetProperty("organ").GetString());
         await Do("/classes?do=del", "id", west);
@@ -112,6 +136,8 @@ public class SchoolTests
         Assert.Equal("赵小飞", (await AppFixture.Json(admin, "/student?do=get&id=" + id)).GetProperty("name").GetString());
         var pager = await AppFixture.Json(admin, "/student?do=pager&school=" + AppFixture.School + "&key=赵小飞");
         Assert.Equal(1, pager.GetProperty("rows")[0].GetProperty("islock").GetInt32());
+        var west = await NewStudent(admin, "西园赵小飞", "organ-0003");
+        Assert.Equal("您暂无进行当前操作的权限", Message(await AppFixture.Json(Client(Teacher), "/student?do=get&id=" + west)));
     }
 
     [Fact]
@@ -126,6 +152,7 @@ public class SchoolTests
             Message(await Do("/entrance?do=set", "ids", student, "term", term, "classes", two, "entertime", "2034-09-01")));
         var row = (await AppFixture.Json(admin, "/entrance?do=pager&term=" + term + "&classes=" + one)).GetProperty("rows")[0];
         var id = row.GetProperty("id").GetString();
+        Assert.Equal("您暂无进行当前操作的权限", Message(await AppFixture.Json(Client(Teacher), "/entrance?do=lock", Form("id", id))));
         await Do("/entrance?do=lock", "id", id);
         Assert.Equal("记录已上锁，禁止移除", Message(await Do("/entrance?do=remove", "id", id)));
     }

@@ -46,6 +46,10 @@ namespace App.Controllers
                     {
                         return Json(new iResult<string>("姓名不能为空，请填写"));
                     }
+                    if (string.IsNullOrEmpty(sex))
+                    {
+                        return Json(new iResult<string>("性别不能为空，请填写"));
+                    }
                     if (string.IsNullOrEmpty(idnumber))
                     {
                         return Json(new iResult<string>("证件号不能为空，请填写"));
@@ -343,6 +347,10 @@ namespace App.Controllers
                 {
                     return JsonStr("");
                 }
+                else if (!PermissionOrgan(v.organ, "School_Student"))
+                {
+                    return NoPermission(false);
+                }
                 else
                 {
                     return Json(new
@@ -417,6 +425,10 @@ namespace App.Controllers
                     var exts = db.Entrance.Where(a => a.wkey == term.wkey && a.term == term.id && _ids.Contains(a.student)).ToList();
                     foreach (var _id in _ids)
                     {
+                        if (!db.Student.Any(a => a.wkey == _wkey && a.id == _id && a.del == 0))
+                        {
+                            return Json(new iResult<string>("您选择了无效学员，请重新选择"));
+                        }
                         var v = exts.Where(a => a.student == _id).FirstOrDefault();
                         if (v == null || v.organ != classes.organ)
                         {
@@ -503,6 +515,10 @@ namespace App.Controllers
                 {
                     return Json(new iResult<string>("要操作的记录无效"));
                 }
+                if (!PermissionOrgan(v.organ, "School_Student_Entrance"))
+                {
+                    return NoPermission(false);
+                }
                 if (v.islock > 0)
                 {
                     return Json(new iResult<string>("此记录已上锁，请勿重复操作"));
@@ -575,7 +591,7 @@ namespace App.Controllers
                             q = q.Where(a => a.name.Contains(key));
                         }
                         pager.total = q.Count();
-                        foreach (var row in q.OrderByDescending(c => c.entertime).OrderBy(c => c.state).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
+                        foreach (var row in q.OrderBy(c => c.state).ThenByDescending(c => c.entertime).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                         {
                             pager.rows.Add(new { id = row.id, name = row.name, studentid = row.studentid, entertime = row.entertime, state = row.state, islock = row.islock });
                         }

@@ -384,7 +384,7 @@ namespace App.Controllers
                         }
                         pager.total = db.RetainerFee.Where(exp).Count();
                         pager.rows = new List<object>();
-                        foreach (var row in db.RetainerFee.Where(exp).OrderByDescending(c => c.create).ThenByDescending(c => c.paytime).ThenBy(c=>c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
+                        foreach (var row in db.RetainerFee.Where(exp).OrderBy(c=>c.ispay).ThenByDescending(c => c.paytime).ThenByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList())
                         {
                             string tn = "";
                             if (row.type == -1)

@@ -71,7 +71,7 @@ namespace App.Controllers
                         else
                         {
                             studentName = db.Student.Where(a => a.wkey == order.wkey && a.id == order.student).Select(a => a.name).FirstOrDefault();
-                            var feitems = db.FeeOrderDetail.Where(a => a.wkey == pay.wkey && a.feeorder == pay.fromid).OrderBy(a => a.feescale).ThenByDescending(a => a.count).ToList();
+                            var feitems = db.FeeOrderDetail.Where(a => a.wkey == pay.wkey && a.feeorder == pay.fromid).OrderByDescending(a => a.count).ThenBy(a => a.feescale).ToList();
                             foreach (var item in feitems)
                             {
                                 string date = "";

@@ -445,7 +445,7 @@ namespace App.Controllers
                 .Where(a => a.paytime >= Wlniao.DateTools.GetUnix(start) && a.paytime <= Wlniao.DateTools.GetUnix(end))
                 .ToList();
             var spanKey = "";
-            foreach (var item in list.OrderBy(a => a.paytime).ThenBy(a => a.payid))
+            foreach (var item in list.OrderBy(a => a.paytime).OrderBy(a => a.payid))
             {
                 var spanTd = "";
                 if (item.payid != spanKey)

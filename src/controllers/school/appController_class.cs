@@ -96,7 +96,7 @@ namespace App.Controllers
                         }
                         p.total = db.Classes.Count(exp);
                         p.rows = new List<object>();
-                        var list = db.Classes.Where(exp).OrderBy(c => c.name).OrderByDescending(c => c.sort).OrderBy(c => c.state).Skip((p.index - 1) * p.size).Take(p.size);
+                        var list = db.Classes.Where(exp).OrderBy(c => c.state).ThenByDescending(c => c.sort).ThenBy(c => c.name).Skip((p.index - 1) * p.size).Take(p.size);
                         foreach (var i in list)
                         {
                             p.rows.Add(new

@@ -41,7 +41,7 @@ namespace App.Controllers
             string se_select = GetCookies("select_tree");
             bool is_in_term = false;//当前选中的选项在term数组中是否存在
             List<object> terms = new List<object>();
-            foreach (var t in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+            foreach (var t in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
             {
                 if (t.state == 1 && string.IsNullOrEmpty(term))
                 {
@@ -107,7 +107,7 @@ namespace App.Controllers
             string se_select = GetCookies("select_classes");
             bool is_in_term = false;//当前选中的选项在term数组中是否存在
             List<object> terms = new List<object>();
-            foreach (var t in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+            foreach (var t in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
             {
                 if (t.state == 1 && string.IsNullOrEmpty(term))
                 {

@@ -81,7 +81,7 @@ namespace App.Controllers
                     }
 
                     result.total = db.FeeOrder.Where(sy).Count();
-                    var list = db.FeeOrder.Where(sy).OrderByDescending(c => c.create).ThenBy(c => c.ispay).Skip((result.index - 1) * result.size).Take(result.size).ToList();
+                    var list = db.FeeOrder.Where(sy).OrderBy(c => c.ispay).ThenByDescending(c => c.create).Skip((result.index - 1) * result.size).Take(result.size).ToList();
                     foreach (var row in list)
                     {
                         string statetext = "";
@@ -244,7 +244,7 @@ namespace App.Controllers
                     ViewBag.Create = Wlniao.DateTools.FormatUnix(row.create, "yyyy-MM-dd HH:mm:ss");
                 }
 
-                FeeOrderDetails = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == id).OrderBy(a=>a.feescale).ThenByDescending(a=>a.count).ToList();
+                FeeOrderDetails = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == id).OrderByDescending(a=>a.count).ThenBy(a=>a.feescale).ToList();
                 if (FeeOrderDetails.Count > 0)
                 {
                     var html = "";
