@@ -353,7 +353,7 @@ namespace App.Controllers
                 {
                     pager.message = "请选择需要管理的校园";
                 }
-                else if (!PermissionOrgan(string.IsNullOrEmpty(student) ? school : db.Student.Where(a => a.wkey == _wkey && a.id == student).Select(a => a.organ).FirstOrDefault(), "School_Retainer", _sid))
+                else if (!PermissionOrgan(ListOrgan(school, student), "School_Retainer", _sid))
                 {
                     pager.message = "您暂无进行当前操作的权限";
                 }

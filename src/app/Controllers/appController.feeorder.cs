@@ -12,6 +12,13 @@ namespace App.Controllers
     public partial class appController : Wlniao.i.iController
     {
         /// <summary>
+        /// 列表所属校园：指定学员时为学员的校园，否则为所选校园
+        /// </summary>
+        string ListOrgan(string school, string student)
+        {
+            return string.IsNullOrEmpty(student) ? school : db.Student.Where(a => a.wkey == _wkey && a.id == student).Select(a => a.organ).FirstOrDefault();
+        }
+        /// <summary>
         /// 缴费清单
         /// </summary>
         public IActionResult feeorder()
@@ -122,8 +129,7 @@ namespace App.Controllers
                     pager.message = "请选择需要管理的校园";
                     return Json(pager);
                 }
-                var organ = string.IsNullOrEmpty(student) ? school : db.Student.Where(a => a.wkey == _wkey && a.id == student).Select(a => a.organ).FirstOrDefault();
-                if (!PermissionOrgan(organ, "School_FeeOrder", _sid))
+                if (!PermissionOrgan(ListOrgan(school, student), "School_FeeOrder", _sid))
                 {
                     pager.message = "您暂无进行当前操作的权限";
                     return Json(pager);

@@ -136,7 +136,7 @@ namespace App.Controllers
                 {
                     _page.message = "请选择需要管理的校园";
                 }
-                else if (!PermissionOrgan(string.IsNullOrEmpty(_student) ? _school : db.Student.Where(a => a.wkey == _wkey && a.id == _student).Select(a => a.organ).FirstOrDefault(), "School_Discount", _sid))
+                else if (!PermissionOrgan(ListOrgan(_school, _student), "School_Discount", _sid))
                 {
                     _page.message = "您暂无进行当前操作的权限";
                 }
