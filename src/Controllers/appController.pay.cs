@@ -61,11 +61,11 @@ namespace App.Controllers
                                                     var _sPaytime = Wlniao.DateTools.GetUnix(Convert.ToDateTime(_gPaytime + " 13:00:00"));
                                                     if (_sPaytime > row.paytime && _nPaytime != _gPaytime)
                                                     {
-                                                        return Json(new Wlniao.i.InvokeMessageT<string>("您选择的日期无效，不能大于当前日期"));
+                                                        return Json(new Wlniao.ApiResult<string>("您选择的日期无效，不能大于当前日期"));
                                                     }
                                                     else if (_sPaytime < row.paytime - 31 * 24 * 3600)
                                                     {
-                                                        return Json(new Wlniao.i.InvokeMessageT<string>("您选择的日期无效，只能补录一月内的记录"));
+                                                        return Json(new Wlniao.ApiResult<string>("您选择的日期无效，只能补录一月内的记录"));
                                                     }
                                                     else
                                                     {
@@ -80,7 +80,7 @@ namespace App.Controllers
                                             var balance = db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.student && a.ispay == 1).Sum(a => a.amount); ;
                                             if (balance < row.amount)
                                             {
-                                                return Json(new Wlniao.i.InvokeMessageT<string>("预缴费用不足，请先充值或使用其它支付方式"));
+                                                return Json(new Wlniao.ApiResult<string>("预缴费用不足，请先充值或使用其它支付方式"));
                                             }
                                             else
                                             {
@@ -91,11 +91,11 @@ namespace App.Controllers
                                         row.updateFrom(db);
                                         if (db.SaveChanges() > 0)
                                         {
-                                            return Json(new Wlniao.i.InvokeMessage(true, "支付成功"));
+                                            return Json(new Wlniao.ApiResult<bool, string>(true, "支付成功"));
                                         }
                                         else
                                         {
-                                            return Json(new Wlniao.i.InvokeMessageT<string>("支付失败，请刷新页面查看"));
+                                            return Json(new Wlniao.ApiResult<string>("支付失败，请刷新页面查看"));
                                         }
                                     }
                                     errorMsg = "所选择的支付方式无效";
@@ -104,11 +104,11 @@ namespace App.Controllers
                                 {
                                     if (row.payway == 3)
                                     {
-                                        return Json(new Wlniao.i.InvokeMessage(true, "此订单已使用微信支付"));
+                                        return Json(new Wlniao.ApiResult<bool, string>(true, "此订单已使用微信支付"));
                                     }
                                     else
                                     {
-                                        return Json(new Wlniao.i.InvokeMessage(true, "支付成功"));
+                                        return Json(new Wlniao.ApiResult<bool, string>(true, "支付成功"));
                                     }
                                 }
                             }
@@ -126,11 +126,11 @@ namespace App.Controllers
                             row.PayCheck(icommon);
                             if (row.paytime > 0)
                             {
-                                return Json(new Wlniao.i.InvokeMessage(true, "订单支付成功，正在跳转至单据"));
+                                return Json(new Wlniao.ApiResult<bool, string>(true, "订单支付成功，正在跳转至单据"));
                             }
                             else
                             {
-                                return Json(new Wlniao.i.InvokeMessage(false, "订单暂未支付，请稍后再查询"));
+                                return Json(new Wlniao.ApiResult("订单暂未支付，请稍后再查询"));
                             }
                         }
                         else if (method == "wx_qrpay")                          //获取微信扫码支付二维码

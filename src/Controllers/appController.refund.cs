@@ -32,40 +32,40 @@ namespace App.Controllers
                 double amount = 0f;
                 if (string.IsNullOrEmpty(_student))
                 {
-                    return Json(new Wlniao.i.iJson<string>("缴费学员未选择，请选择"));
+                    return Json(new ApiResult<string>("缴费学员未选择，请选择"));
                 }
                 else if (string.IsNullOrEmpty(_student) && string.IsNullOrEmpty(selectorgan))
                 {
-                    return Json(new Wlniao.i.iJson<string>("所属校园未选择，请选择"));
+                    return Json(new ApiResult<string>("所属校园未选择，请选择"));
                 }
                 else if (string.IsNullOrEmpty(_feescale))
                 {
-                    return Json(new Wlniao.i.iJson<string>("缴费项目未选择，请选择"));
+                    return Json(new ApiResult<string>("缴费项目未选择，请选择"));
                 }
                 else if (!string.IsNullOrEmpty(_textcount) && !double.TryParse(_textcount, out _count))
                 {
-                    return Json(new Wlniao.i.iJson<string>("退费数量格式不对"));
+                    return Json(new ApiResult<string>("退费数量格式不对"));
                 }
                 else if (!double.TryParse(_amount, out amount))
                 {
-                    return Json(new Wlniao.i.iJson<string>("金额格式不对"));
+                    return Json(new ApiResult<string>("金额格式不对"));
                 }
                 else if (string.IsNullOrEmpty(_reasons))
                 {
-                    return Json(new Wlniao.i.iJson<string>("申请原因未填写，请填写"));
+                    return Json(new ApiResult<string>("申请原因未填写，请填写"));
                 }
                 if (!PermissionOrgan(selectorgan, "School_Refund_Editor", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 var student = db.Student.Where(a => a.wkey == _wkey && a.id == _student).FirstOrDefault();
                 if (student == null || string.IsNullOrEmpty(student.name))
                 {
-                    return Json(new Wlniao.i.iJson<string>("提交失败，要编辑的记录无效"));
+                    return Json(new ApiResult<string>("提交失败，要编辑的记录无效"));
                 }
                 if (!PermissionOrgan(student.organ, "School_Refund_Editor", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 Models.Refund row = new Models.Refund
                 {
@@ -86,25 +86,25 @@ namespace App.Controllers
                 {
                     if (row.count < 0)
                     {
-                        return Json(new Wlniao.i.iJson<string>("退费数量不能小于零"));
+                        return Json(new ApiResult<string>("退费数量不能小于零"));
                     }
                     if (row.amount <= 0)
                     {
-                        return Json(new Wlniao.i.iJson<string>("退费金额必须大于零"));
+                        return Json(new ApiResult<string>("退费金额必须大于零"));
                     }
                     row.feescalename = fee.name;
                     db.Add(row);
                     if (db.SaveChanges() > 0)
                     {
                         Response.Cookies.Append("select_organ", row.organ);
-                        return Json(new Wlniao.i.iJson<bool, string>(true, "提交成功，优惠申请已添加，请尽快提交审核"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，优惠申请已添加，请尽快提交审核"));
                     }
                 }
                 else
                 {
-                    return Json(new Wlniao.i.iJson<string>("您选择的收费项目无效，请重新选择"));
+                    return Json(new ApiResult<string>("您选择的收费项目无效，请重新选择"));
                 }
-                return Json(new Wlniao.i.iJson<string>("提交失败，您的操作未保存"));
+                return Json(new ApiResult<string>("提交失败，您的操作未保存"));
             }
             //获取列表记录
             if (method == "pager")
@@ -180,18 +180,18 @@ namespace App.Controllers
                 Models.Refund row = db.Refund.Where(a => a.id == id).FirstOrDefault();
                 if (row == null || row.state > 1)
                 {
-                    return Json(new Wlniao.i.iJson<string>("要送审的记录无效"));
+                    return Json(new ApiResult<string>("要送审的记录无效"));
                 }
                 if (!PermissionOrgan(row.organ, "School_Refund_Editor", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 row.state = 2;
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new Wlniao.i.iJson<bool, string>(true, "送审成功，请等候相关人员审核"));
+                    return Json(new ApiResult<bool, string>(true, "送审成功，请等候相关人员审核"));
                 }
-                return Json(new Wlniao.i.iJson<string>("提交失败，记录未送审"));
+                return Json(new ApiResult<string>("提交失败，记录未送审"));
             }
             //驳回
             else if (method == "reback")
@@ -200,18 +200,18 @@ namespace App.Controllers
                 Models.Refund row = db.Refund.Where(a => a.id == id).FirstOrDefault();
                 if (row == null || row.state != 2)
                 {
-                    return Json(new Wlniao.i.iJson<string>("要驳回的记录无效"));
+                    return Json(new ApiResult<string>("要驳回的记录无效"));
                 }
                 if (!PermissionOrgan(row.organ, "School_Refund_Verify", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 row.state = 1;
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new Wlniao.i.iJson<bool, string>(true, "退费申请驳回成功"));
+                    return Json(new ApiResult<bool, string>(true, "退费申请驳回成功"));
                 }
-                return Json(new Wlniao.i.iJson<string>("驳回失败，请稍后在重新操作"));
+                return Json(new ApiResult<string>("驳回失败，请稍后在重新操作"));
             }
             //审核
             else if (method == "verify")
@@ -220,18 +220,18 @@ namespace App.Controllers
                 Models.Refund row = db.Refund.Where(a => a.id == id).FirstOrDefault();
                 if (row == null || row.state != 2)
                 {
-                    return Json(new Wlniao.i.iJson<string>("要审核的记录无效"));
+                    return Json(new ApiResult<string>("要审核的记录无效"));
                 }
                 if (!PermissionOrgan(row.organ, "School_Refund_Verify", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 row.state = 3;
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new Wlniao.i.iJson<bool, string>(true, "退费申请审核成功"));
+                    return Json(new ApiResult<bool, string>(true, "退费申请审核成功"));
                 }
-                return Json(new Wlniao.i.iJson<string>("审核失败，请稍后在重新操作"));
+                return Json(new ApiResult<string>("审核失败，请稍后在重新操作"));
             }
             //删除
             else if (method == "delete")
@@ -240,22 +240,22 @@ namespace App.Controllers
                 Models.Refund row = db.Refund.Where(a => a.id == id).FirstOrDefault();
                 if (row == null)
                 {
-                    return Json(new Wlniao.i.iJson<string>("要删除的记录无效"));
+                    return Json(new ApiResult<string>("要删除的记录无效"));
                 }
                 if (row.state > 1)
                 {
-                    return Json(new Wlniao.i.iJson<string>("禁止删除已送审的记录"));
+                    return Json(new ApiResult<string>("禁止删除已送审的记录"));
                 }
                 if (!PermissionOrgan(row.organ, "School_Refund_Delete", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 db.Remove(row);
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new Wlniao.i.iJson<bool, string>(true, "提交成功，记录已删除"));
+                    return Json(new ApiResult<bool, string>(true, "提交成功，记录已删除"));
                 }
-                return Json(new Wlniao.i.iJson<string>("提交失败，记录未删除"));
+                return Json(new ApiResult<string>("提交失败，记录未删除"));
             }
             if(Permission("School_Refund",""))
             {
@@ -337,18 +337,18 @@ namespace App.Controllers
                 Models.Refund row = db.Refund.Where(a => a.id == id).FirstOrDefault();
                 if (row == null || row.state > 1)
                 {
-                    return Json(new Wlniao.i.iJson<string>("要送审的记录无效"));
+                    return Json(new ApiResult<string>("要送审的记录无效"));
                 }
                 if (!PermissionOrgan(row.organ, "School_Refund_Editor", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 row.state = 2;
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new Wlniao.i.iJson<bool, string>(true, "送审成功，请等候相关人员审核"));
+                    return Json(new ApiResult<bool, string>(true, "送审成功，请等候相关人员审核"));
                 }
-                return Json(new Wlniao.i.iJson<string>("提交失败，记录未送审"));
+                return Json(new ApiResult<string>("提交失败，记录未送审"));
             }
             //驳回
             else if (method == "reback")
@@ -357,18 +357,18 @@ namespace App.Controllers
                 Models.Refund row = db.Refund.Where(a => a.id == id).FirstOrDefault();
                 if (row == null || row.state != 2)
                 {
-                    return Json(new Wlniao.i.iJson<string>("要驳回的记录无效"));
+                    return Json(new ApiResult<string>("要驳回的记录无效"));
                 }
                 if (!PermissionOrgan(row.organ, "School_Refund_Verify", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 row.state = 1;
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new Wlniao.i.iJson<bool, string>(true, "退费申请驳回成功"));
+                    return Json(new ApiResult<bool, string>(true, "退费申请驳回成功"));
                 }
-                return Json(new Wlniao.i.iJson<string>("驳回失败，请稍后在重新操作"));
+                return Json(new ApiResult<string>("驳回失败，请稍后在重新操作"));
             }
             //审核
             else if (method == "verify")
@@ -377,18 +377,18 @@ namespace App.Controllers
                 Models.Refund row = db.Refund.Where(a => a.id == id).FirstOrDefault();
                 if (row == null || row.state != 2)
                 {
-                    return Json(new Wlniao.i.iJson<string>("要审核的记录无效"));
+                    return Json(new ApiResult<string>("要审核的记录无效"));
                 }
                 if (!PermissionOrgan(row.organ, "School_Refund_Verify", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 row.state = 3;
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new Wlniao.i.iJson<bool, string>(true, "退费申请审核成功"));
+                    return Json(new ApiResult<bool, string>(true, "退费申请审核成功"));
                 }
-                return Json(new Wlniao.i.iJson<string>("审核失败，请稍后在重新操作"));
+                return Json(new ApiResult<string>("审核失败，请稍后在重新操作"));
             }
             //删除
             else if (method == "delete")
@@ -397,22 +397,22 @@ namespace App.Controllers
                 Models.Refund row = db.Refund.Where(a => a.id == id).FirstOrDefault();
                 if (row == null)
                 {
-                    return Json(new Wlniao.i.iJson<string>("要删除的记录无效"));
+                    return Json(new ApiResult<string>("要删除的记录无效"));
                 }
                 if (row.state > 1)
                 {
-                    return Json(new Wlniao.i.iJson<string>("禁止删除已送审的记录"));
+                    return Json(new ApiResult<string>("禁止删除已送审的记录"));
                 }
                 if (!PermissionOrgan(row.organ, "School_Refund_Delete", _sid))
                 {
-                    return Json(new Wlniao.i.iJson<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 db.Remove(row);
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new Wlniao.i.iJson<bool, string>(true, "提交成功，记录已删除"));
+                    return Json(new ApiResult<bool, string>(true, "提交成功，记录已删除"));
                 }
-                return Json(new Wlniao.i.iJson<string>("提交失败，记录未删除"));
+                return Json(new ApiResult<string>("提交失败，记录未删除"));
             }
             if(Permission("School_Refund_VerifyAll",""))
             {

@@ -44,31 +44,31 @@ namespace App.Controllers
                     string remarks = GetRequest("remarks");
                     if (string.IsNullOrEmpty(name))
                     {
-                        return Json(new iResult<string>("姓名不能为空，请填写"));
+                        return Json(new ApiResult<string>("姓名不能为空，请填写"));
                     }
                     if (string.IsNullOrEmpty(sex))
                     {
-                        return Json(new iResult<string>("性别不能为空，请填写"));
+                        return Json(new ApiResult<string>("性别不能为空，请填写"));
                     }
                     if (string.IsNullOrEmpty(idnumber))
                     {
-                        return Json(new iResult<string>("证件号不能为空，请填写"));
+                        return Json(new ApiResult<string>("证件号不能为空，请填写"));
                     }
                     if (string.IsNullOrEmpty(organ))
                     {
-                        return Json(new iResult<string>("校园未选择，请选择"));
+                        return Json(new ApiResult<string>("校园未选择，请选择"));
                     }
                     if (string.IsNullOrEmpty(studentid))
                     {
-                        return Json(new iResult<string>(icommon.GetLabel("studentid","学号") + "不能为空，请填写"));
+                        return Json(new ApiResult<string>(icommon.GetLabel("studentid","学号") + "不能为空，请填写"));
                     }
                     if (!string.IsNullOrEmpty(telnumber1) && !Wlniao.Text.StringUtil.IsMobile(telnumber1))
                     {
-                        return Json(new iResult<string>((string.IsNullOrEmpty(relationship1) ? "家长一" : relationship1) + "的手机号码格式错误，请返回修改"));
+                        return Json(new ApiResult<string>((string.IsNullOrEmpty(relationship1) ? "家长一" : relationship1) + "的手机号码格式错误，请返回修改"));
                     }
                     if (!string.IsNullOrEmpty(telnumber2) && !Wlniao.Text.StringUtil.IsMobile(telnumber2))
                     {
-                        return Json(new iResult<string>((string.IsNullOrEmpty(relationship2) ? "家长二" : relationship2) + "的手机号码格式错误，请返回修改"));
+                        return Json(new ApiResult<string>((string.IsNullOrEmpty(relationship2) ? "家长二" : relationship2) + "的手机号码格式错误，请返回修改"));
                     }
                     var v = string.IsNullOrEmpty(Id) ? null : db.Student.Where(a => a.wkey == _wkey && a.id == Id).FirstOrDefault();
                     if (v == null)
@@ -79,7 +79,7 @@ namespace App.Controllers
                         }
                         else
                         {
-                            return Json(new iResult<string>("提交失败，要编辑的记录无效"));
+                            return Json(new ApiResult<string>("提交失败，要编辑的记录无效"));
                         }
                     }
                     if (v.islock == 0)
@@ -131,11 +131,11 @@ namespace App.Controllers
                     if (db.SaveChanges() > 0)
                     {
                         Response.Cookies.Append("select_organ", v.organ);
-                        return Json(new iResult<bool, string>(true, "提交成功，学员已更新"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，学员已更新"));
                     }
                     else
                     {
-                        return Json(new iResult<string>("提交失败，您的操作未保存"));
+                        return Json(new ApiResult<string>("提交失败，您的操作未保存"));
                     }
                 }
                 else
@@ -153,24 +153,24 @@ namespace App.Controllers
                     string ate = GetRequest("entertime");
                     if (string.IsNullOrEmpty(term))
                     {
-                        return Json(new iResult<string>("当前学期未选择，请选择"));
+                        return Json(new ApiResult<string>("当前学期未选择，请选择"));
                     }
                     if (ids.Length == 0)
                     {
-                        return Json(new iResult<string>("入学人员未选择，请选择"));
+                        return Json(new ApiResult<string>("入学人员未选择，请选择"));
                     }
                     if (string.IsNullOrEmpty(classes))
                     {
-                        return Json(new iResult<string>("入学班级未选择，请选择"));
+                        return Json(new ApiResult<string>("入学班级未选择，请选择"));
                     }
                     if (string.IsNullOrEmpty(ate))
                     {
-                        return Json(new iResult<string>("入学时间未选择，请选择"));
+                        return Json(new ApiResult<string>("入学时间未选择，请选择"));
                     }
                     var _classes = db.Classes.Where(a => a.wkey == _wkey && a.id == classes).FirstOrDefault();
                     if (_classes == null || string.IsNullOrEmpty(_classes.organ))
                     {
-                        return Json(new iResult<string>("您选择的班级无效，请重新选择"));
+                        return Json(new ApiResult<string>("您选择的班级无效，请重新选择"));
                     }
                     var Entrances = db.Entrance.Where(a => a.wkey == _classes.wkey && a.term == term && ids.Contains(a.student));
                     foreach (var id in ids)
@@ -178,7 +178,7 @@ namespace App.Controllers
                         var v = db.Student.Where(a => a.wkey == _classes.wkey && a.id == id).FirstOrDefault();
                         if (v == null)
                         {
-                            return Json(new iResult<string>("您选择了无效学员，请重新选择"));
+                            return Json(new ApiResult<string>("您选择了无效学员，请重新选择"));
                         }
                         var etc = Entrances.Where(a => a.student == id).FirstOrDefault();
                         if (etc == null)
@@ -208,16 +208,16 @@ namespace App.Controllers
                         }
                         else
                         {
-                            return Json(new iResult<string>("学员 " + v.name + " 已入学本园的其他班级，如需修改请先从列表中移除"));
+                            return Json(new ApiResult<string>("学员 " + v.name + " 已入学本园的其他班级，如需修改请先从列表中移除"));
                         }
                     }
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new iResult<bool, string>(true, "提交成功，入学信息已保存"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，入学信息已保存"));
                     }
                     else
                     {
-                        return Json(new iResult<string>("提交失败，请稍后再试"));
+                        return Json(new ApiResult<string>("提交失败，请稍后再试"));
                     }
                 }
                 else
@@ -232,21 +232,21 @@ namespace App.Controllers
                     var v = db.Student.Where(a => a.wkey == _wkey && a.id == Id).FirstOrDefault();
                     if (v == null)
                     {
-                        return Json(new iResult<bool, string>(true, "要删除的记录无效"));
+                        return Json(new ApiResult<bool, string>(true, "要删除的记录无效"));
                     }
                     if (v.islock > 0)
                     {
-                        return Json(new iResult<string>("记录已上锁，禁止删除"));
+                        return Json(new ApiResult<string>("记录已上锁，禁止删除"));
                     }
                     v.del = 1;
                     db.Update(v);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new iResult<bool, string>(true, "提交成功，记录已删除"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，记录已删除"));
                     }
                     else
                     {
-                        return Json(new iResult<string>("提交失败，记录未删除"));
+                        return Json(new ApiResult<string>("提交失败，记录未删除"));
                     }
                 }
                 else
@@ -261,7 +261,7 @@ namespace App.Controllers
                     var v = db.Student.Where(a => a.wkey == _wkey && a.id == Id).FirstOrDefault();
                     if (v == null)
                     {
-                        return Json(new iResult<string>("要操作的记录无效"));
+                        return Json(new ApiResult<string>("要操作的记录无效"));
                     }
                     if (v.islock == 0)
                     {
@@ -274,11 +274,11 @@ namespace App.Controllers
                     db.Update(v);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new iResult<bool, string>(true, "提交成功，记录已上锁"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，记录已上锁"));
                     }
                     else
                     {
-                        return Json(new iResult<string>("提交失败，记录未上锁"));
+                        return Json(new ApiResult<string>("提交失败，记录未上锁"));
                     }
                 }
                 else
@@ -398,36 +398,36 @@ namespace App.Controllers
                     string ate = GetRequest("entertime");
                     if (string.IsNullOrEmpty(_term))
                     {
-                        return Json(new iResult<string>("当前学期未选择，请选择"));
+                        return Json(new ApiResult<string>("当前学期未选择，请选择"));
                     }
                     if (string.IsNullOrEmpty(_classes))
                     {
-                        return Json(new iResult<string>("就读班级未选择，请选择"));
+                        return Json(new ApiResult<string>("就读班级未选择，请选择"));
                     }
                     if (_ids.Length == 0)
                     {
-                        return Json(new iResult<string>("入学人员未选择，请选择"));
+                        return Json(new ApiResult<string>("入学人员未选择，请选择"));
                     }
                     if (string.IsNullOrEmpty(ate))
                     {
-                        return Json(new iResult<string>("就读时间未选择，请选择"));
+                        return Json(new ApiResult<string>("就读时间未选择，请选择"));
                     }
                     var term = db.Term.Where(a => a.wkey == _wkey && a.id == _term).FirstOrDefault();
                     var classes = term == null ? null : db.Classes.Where(a => a.wkey == term.wkey && a.id == _classes).FirstOrDefault();
                     if (term == null || term.state < 0 || term.year == 0)
                     {
-                        return Json(new iResult<string>("您选择的学期无效，请重新选择"));
+                        return Json(new ApiResult<string>("您选择的学期无效，请重新选择"));
                     }
                     if (classes == null || string.IsNullOrEmpty(classes.name))
                     {
-                        return Json(new iResult<string>("您选择的班级无效，请重新选择"));
+                        return Json(new ApiResult<string>("您选择的班级无效，请重新选择"));
                     }
                     var exts = db.Entrance.Where(a => a.wkey == term.wkey && a.term == term.id && _ids.Contains(a.student)).ToList();
                     foreach (var _id in _ids)
                     {
                         if (!db.Student.Any(a => a.wkey == _wkey && a.id == _id && a.del == 0))
                         {
-                            return Json(new iResult<string>("您选择了无效学员，请重新选择"));
+                            return Json(new ApiResult<string>("您选择了无效学员，请重新选择"));
                         }
                         var v = exts.Where(a => a.student == _id).FirstOrDefault();
                         if (v == null || v.organ != classes.organ)
@@ -456,21 +456,21 @@ namespace App.Controllers
                             string _name = db.Student.Where(a => a.wkey == _wkey && a.id == _id).Select(a => a.name).FirstOrDefault();
                             if (v.islock > 0)
                             {
-                                return Json(new iResult<string>("学员 " + _name + " 当前学期入学记录已上锁，禁止编辑"));
+                                return Json(new ApiResult<string>("学员 " + _name + " 当前学期入学记录已上锁，禁止编辑"));
                             }
                             else
                             {
-                                return Json(new iResult<string>("学员 " + _name + " 已入学本园的其他班级，如需修改请先从列表中移除"));
+                                return Json(new ApiResult<string>("学员 " + _name + " 已入学本园的其他班级，如需修改请先从列表中移除"));
                             }
                         }
                     }                        
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new iResult<bool, string>(true, "提交成功，入学信息已保存"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，入学信息已保存"));
                     }
                     else
                     {
-                        return Json(new iResult<string>("提交失败，请稍后再试"));
+                        return Json(new ApiResult<string>("提交失败，请稍后再试"));
                     }
                 }
                 else
@@ -486,20 +486,20 @@ namespace App.Controllers
                     var v = db.Entrance.Where(a => a.wkey == _wkey && a.id == Id).FirstOrDefault();
                     if (v == null)
                     {
-                        return Json(new iResult<string>("要移除的记录无效"));
+                        return Json(new ApiResult<string>("要移除的记录无效"));
                     }
                     if (v.islock > 0)
                     {
-                        return Json(new iResult<string>("记录已上锁，禁止移除"));
+                        return Json(new ApiResult<string>("记录已上锁，禁止移除"));
                     }
                     db.Remove(v);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new iResult<bool, string>(true, "提交成功，记录已移除"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，记录已移除"));
                     }
                     else
                     {
-                        return Json(new iResult<string>("提交失败，记录未移除"));
+                        return Json(new ApiResult<string>("提交失败，记录未移除"));
                     }
                 }
                 else
@@ -513,7 +513,7 @@ namespace App.Controllers
                 var v = db.Entrance.Where(a => a.wkey == _wkey && a.id == Id).FirstOrDefault();
                 if (v == null)
                 {
-                    return Json(new iResult<string>("要操作的记录无效"));
+                    return Json(new ApiResult<string>("要操作的记录无效"));
                 }
                 if (!PermissionOrgan(v.organ, "School_Student_Entrance"))
                 {
@@ -521,17 +521,17 @@ namespace App.Controllers
                 }
                 if (v.islock > 0)
                 {
-                    return Json(new iResult<string>("此记录已上锁，请勿重复操作"));
+                    return Json(new ApiResult<string>("此记录已上锁，请勿重复操作"));
                 }
                 v.islock = 1;
                 db.Update(v);
                 if (db.SaveChanges() > 0)
                 {
-                    return Json(new iResult<bool, string>(true, "提交成功，记录已上锁"));
+                    return Json(new ApiResult<bool, string>(true, "提交成功，记录已上锁"));
                 }
                 else
                 {
-                    return Json(new iResult<string>("提交失败，记录未上锁"));
+                    return Json(new ApiResult<string>("提交失败，记录未上锁"));
                 }
             }
             else if (method == "query")

@@ -357,30 +357,6 @@ namespace Wlniao.i
         public string name { get; set; }
         public string description { get; set; }
     }
-    public class iResult<T> : ApiResult<T>
-    {
-        public iResult(string message) : base(message) { }
-    }
-    public class iResult<T1, T2> : ApiResult<T1, T2>
-    {
-        public iResult(T1 success, T2 data) : base(success, data) { }
-    }
-    public class iJson<T> : iResult<T>
-    {
-        public iJson(string message) : base(message) { }
-    }
-    public class iJson<T1, T2> : iResult<T1, T2>
-    {
-        public iJson(T1 success, T2 data) : base(success, data) { }
-    }
-    public class InvokeMessage : ApiResult
-    {
-        public InvokeMessage(bool success, string message) : base(message) { this.success = success; }
-    }
-    public class InvokeMessageT<T> : iResult<T>
-    {
-        public InvokeMessageT(string message) : base(message) { }
-    }
     /// <summary>the platform's server calls: not rebuilt</summary>
     public static class XServer
     {
