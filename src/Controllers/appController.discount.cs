@@ -160,8 +160,8 @@ namespace App.Controllers
 
                         _page.total = db.Discount.Where(exp).Count();
                         _page.rows = new List<object>();
-                        var protable = db.Discount.Where(exp).OrderByDescending(c => c.create).Skip((_page.index - 1) * _page.size).Take(_page.size).ToList();
-                        foreach (var row in protable)
+                        var list = db.Discount.Where(exp).OrderByDescending(c => c.create).Skip((_page.index - 1) * _page.size).Take(_page.size).ToList();
+                        foreach (var row in list)
                         {
                             string mode = "";
                             string msg = "";
@@ -300,7 +300,7 @@ namespace App.Controllers
                 {
                     string _student = GetRequest("student", "");
                     var user = db.Student.Where(a => a.wkey == _wkey && a.id == _student).FirstOrDefault();
-                    ViewBag.Organ = user == null ? GetRequest("organ", "") : user.organ.ToString();
+                    ViewBag.Organ = user == null ? GetRequest("organ", "") : user.organ;
                     ViewBag.Student = user == null ? "" : _student;
                     ViewBag.StudentName = user == null ? "" : user.name;
                     ViewBag.StudentShow = user == null ? "" : user.name + (user.studentid == null || string.IsNullOrEmpty(user.studentid) ? "" : (":" + user.studentid));
@@ -339,8 +339,8 @@ namespace App.Controllers
                     }
                     _page.total = db.Discount.Where(exp).Count();
                     _page.rows = new List<object>();
-                    var protable = db.Discount.Where(exp).OrderByDescending(c => c.create).Skip((_page.index - 1) * _page.size).Take(_page.size).ToList();
-                    foreach (var row in protable)
+                    var list = db.Discount.Where(exp).OrderByDescending(c => c.create).Skip((_page.index - 1) * _page.size).Take(_page.size).ToList();
+                    foreach (var row in list)
                     {
                         string mode = "";
                         string msg = "";

@@ -496,10 +496,10 @@ namespace App.Controllers
             {
                 var _student = GetRequest("student");
                 var student = db.Student.Where(a => a.wkey == _wkey && a.id == _student).FirstOrDefault();
-                ViewBag.Organ = student == null ? GetRequest("organ") : student.organ.ToString();
+                ViewBag.Organ = student == null ? GetRequest("organ") : student.organ;
                 ViewBag.Student = student == null ? "" : _student;                
-                ViewBag.StudentName = student == null ? "" : student.name.ToString();
-                ViewBag.StudentShow = student == null ? "" : student.name.ToString() + (student.studentid == null || string.IsNullOrEmpty(student.studentid.ToString()) ? "" : ":" + student.studentid.ToString());
+                ViewBag.StudentName = student == null ? "" : student.name;
+                ViewBag.StudentShow = student == null ? "" : student.name + (student.studentid == null || string.IsNullOrEmpty(student.studentid) ? "" : ":" + student.studentid);
                 return View("~/Views/charge/retainer.cshtml");
             }
             else

@@ -150,7 +150,7 @@ namespace App.Controllers
                     string[] ids = GetRequest("ids").Split(',');
                     string term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).Select(a => a.id).FirstOrDefault();
                     string classes = GetRequest("classes");
-                    string ate = GetRequest("entertime");
+                    string entertime = GetRequest("entertime");
                     if (string.IsNullOrEmpty(term))
                     {
                         return Json(new ApiResult<string>("当前学期未选择，请选择"));
@@ -163,7 +163,7 @@ namespace App.Controllers
                     {
                         return Json(new ApiResult<string>("入学班级未选择，请选择"));
                     }
-                    if (string.IsNullOrEmpty(ate))
+                    if (string.IsNullOrEmpty(entertime))
                     {
                         return Json(new ApiResult<string>("入学时间未选择，请选择"));
                     }
@@ -180,10 +180,10 @@ namespace App.Controllers
                         {
                             return Json(new ApiResult<string>("您选择了无效学员，请重新选择"));
                         }
-                        var etc = Entrances.Where(a => a.student == id).FirstOrDefault();
-                        if (etc == null)
+                        var entrance = Entrances.Where(a => a.student == id).FirstOrDefault();
+                        if (entrance == null)
                         {
-                            etc = new Entrance()
+                            entrance = new Entrance()
                             {
                                 id = MyContext.NewId(),
                                 wkey = v.wkey,
@@ -191,16 +191,16 @@ namespace App.Controllers
                                 term = term,
                                 classes = _classes.id,
                                 organ = _classes.organ,
-                                entertime = ate,
+                                entertime = entertime,
                                 islock = 0,
                                 create = DateTools.GetUnix()
                             };
                             v.state = 1;
                             v.classes = _classes.id;
                             db.Update(v);
-                            db.Add(etc);
+                            db.Add(entrance);
                         }
-                        else if (etc.classes == _classes.id)
+                        else if (entrance.classes == _classes.id)
                         {
                             v.state = 1;
                             v.classes = _classes.id;
@@ -395,7 +395,7 @@ namespace App.Controllers
                     string[] _ids = GetRequest("ids").Split(',');
                     string _term = GetRequest("term");
                     string _classes = GetRequest("classes");
-                    string ate = GetRequest("entertime");
+                    string entertime = GetRequest("entertime");
                     if (string.IsNullOrEmpty(_term))
                     {
                         return Json(new ApiResult<string>("当前学期未选择，请选择"));
@@ -408,7 +408,7 @@ namespace App.Controllers
                     {
                         return Json(new ApiResult<string>("入学人员未选择，请选择"));
                     }
-                    if (string.IsNullOrEmpty(ate))
+                    if (string.IsNullOrEmpty(entertime))
                     {
                         return Json(new ApiResult<string>("就读时间未选择，请选择"));
                     }
@@ -440,7 +440,7 @@ namespace App.Controllers
                                 organ = classes.organ,
                                 classes = classes.id,
                                 student = _id,
-                                entertime = ate,
+                                entertime = entertime,
                                 create = DateTools.GetUnix(),
                                 islock = 0
                             };
@@ -448,7 +448,7 @@ namespace App.Controllers
                         }
                         else if (v.islock == 0 && v.classes == classes.id)
                         {
-                            v.entertime = ate;
+                            v.entertime = entertime;
                             db.Update(v);
                         }
                         else

@@ -60,7 +60,7 @@ namespace App.Controllers
                     string html = "";
                     int count = 0;
                     double totalPrice = 0;
-                    string String;
+                    string total;
                     if (pay.from == "feeorder")
                     {
                         var order = db.FeeOrder.Where(a => a.wkey == pay.wkey && a.id == pay.fromid).FirstOrDefault();
@@ -163,8 +163,8 @@ namespace App.Controllers
                         html += "<td style=\"border:" + color + ";border-top:none;border-left:none\"></td>";
                         html += "<td style=\"border:" + color + ";border-top:none;border-left:none\"></td></tr>";
                     }
-                    String = totalPrice.ToString("F2");
-                    if (!string.IsNullOrEmpty(organ) && !string.IsNullOrEmpty(studentName) && String == pay.amount.ToString("F2"))
+                    total = totalPrice.ToString("F2");
+                    if (!string.IsNullOrEmpty(organ) && !string.IsNullOrEmpty(studentName) && total == pay.amount.ToString("F2"))
                     {
                         ViewBag.Border = color;
                         ViewBag.HtmlList = html;
@@ -176,7 +176,7 @@ namespace App.Controllers
                         ViewBag.Year = dt.Year.ToString();
                         ViewBag.Month = dt.Month.ToString();
                         ViewBag.Day = dt.Day.ToString();
-                        ViewBag.TotalPrice = String;
+                        ViewBag.TotalPrice = total;
                         switch (pay.payway)
                         {
                             default: ViewBag.PayWay = ""; break;
@@ -189,7 +189,7 @@ namespace App.Controllers
                             case 7: ViewBag.PayWay = "其他"; break;
                         }
 
-                        var arr = String.SplitBy(new string[] { "." });
+                        var arr = total.SplitBy(new string[] { "." });
                         var chnString = "";
                         if (arr[0] != "0")
                         {

@@ -339,7 +339,7 @@ namespace App.Controllers
                             if(Student != null)
                             {
                                 var Classes = string.IsNullOrEmpty(Student.classes) ? null : db.Classes.Where(a => a.wkey == row.wkey && a.id == Student.classes).FirstOrDefault();
-                                var avatar = string.IsNullOrEmpty(Student.avatar) ? "/img/avatar.svg" : Student.avatar;
+                                var avatar = string.IsNullOrEmpty(Student.avatar) ? Program.avatar : Student.avatar;
                                 if(string.IsNullOrEmpty(_student) || _student == Student.id)
                                 {
                                     if (string.IsNullOrEmpty(_student))

@@ -101,7 +101,7 @@ namespace App.Controllers
             }
             else if (!string.IsNullOrEmpty(cache.wKey) && StringUtil.IsNumber(cache.wKey))
             {
-                var Response = new ApiResult<string>();
+                var res = new ApiResult<string>();
                 var AppMenu = new List<AppMenu>();
                 var Enum = new List<Wlniao.i.Enum>();
                 var Authority = new List<Authority>();
@@ -160,7 +160,7 @@ namespace App.Controllers
                 Authority.Add(new Authority { type = 2, code = "School_Pay_Confirm", name = "支付确认" ,description = "现金/刷卡收银及在线支付确认" });
                 Authority.Add(new Authority { type = 2, code = "School_Pay_Verify", name = "支付审核" ,description = "对支付结果进行复审" });
                 Authority.Add(new Authority { type = 2, code = "School_Report", name = "报表查看" ,description = "查看单一校园合并后的报表数据" });
-                Response = cache.Post<string>("app", "enroll", JsonConvert.SerializeObject(new
+                res = cache.Post<string>("app", "enroll", JsonConvert.SerializeObject(new
                 {
                     AppMenu,
                     Enum,
@@ -168,7 +168,7 @@ namespace App.Controllers
                 }), new KeyValuePair<string, string>("app", Wlniao.i.iCommon.iApp), new KeyValuePair<string, string>("name", "校园缴费"),
                 new KeyValuePair<string, string>("host", Request.Host.Value), new KeyValuePair<string, string>("author", "Example Vendor"),
                 new KeyValuePair<string, string>("website", "https://www.vendor.example"));
-                if (Response.success)
+                if (res.success)
                 {
                     Models.Token.Set(cache.Host, cache.wKey, cache.iToken, (cache.Https ? 1 : 0));
                     cache.iRegister = DateTime.Now.AddMinutes(30);
@@ -182,7 +182,7 @@ namespace App.Controllers
                 }
                 else
                 {
-                    errorMsg = Response.message;
+                    errorMsg = res.message;
                 }
             }
             else

@@ -100,7 +100,7 @@ namespace Models
                 res.message = "推送失败：消息模板未设置，请前往公众平台获取";
                 return res;
             }
-            XServer.Common.Get("school", "xserver", "parentlist", new KeyValuePair<string, string>("student", this.student), new KeyValuePair<string, string>("wkey", this.wkey));
+            XServer.Common.Get(iCommon.iApp, "xserver", "parentlist", new KeyValuePair<string, string>("student", this.student), new KeyValuePair<string, string>("wkey", this.wkey));
             var infos = db.Parent.Where(a => a.wkey == wkey && a.student == student).ToList();
             if (null == infos || infos.Count == 0)
             {

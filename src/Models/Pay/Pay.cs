@@ -166,7 +166,7 @@ namespace Models
                     using MyContext db = new MyContext();
                     this.payway = 3;
                     this.paytime = chk.data.ContainsKey("paytime") ? Wlniao.Convert.ToLong(chk.data["paytime"]) : DateTools.GetUnix();
-                    this.payamount = chk.data.ContainsKey("payamount") ? Wlniao.Convert.ToDouble(chk.data["payamount"].ToString()) : 0;
+                    this.payamount = chk.data.ContainsKey("payamount") ? Wlniao.Convert.ToDouble(chk.data["payamount"]) : 0;
                     this.payorder = chk.data.ContainsKey("payorder") ? chk.data["payorder"].ToString() : "";
                     if (chk.data.ContainsKey("payee"))
                     {
